@@ -1,5 +1,4 @@
 using GALLANIX.WebServer.Handlers;
-using CVUtilFunctions = GALLANIX.WebServer.Common.CVUtilFunctions;
 
 namespace GALLANIX.Util.CommcellEntityCache
 {

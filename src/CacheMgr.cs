@@ -1,11 +1,9 @@
-using GALLANIX.Util.CommcellEntityCache.Controllers;
 using GALLANIX.Util.CommcellEntityCache.Model;
 using GALLANIX.WebServer.Handlers;
 using GALLANIX.WebServer.Services;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using CVUtilFunctions = GALLANIX.WebServer.Common.CVUtilFunctions;
 
 namespace GALLANIX.Util.CommcellEntityCache
 {

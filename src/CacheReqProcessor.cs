@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Linq;
 
-using GALLANIX.Util.CommcellEntityCache.Utils;
 using GALLANIX.Util.CommcellEntityCache.Servers;
 using GALLANIX.Util.CommcellEntityCache.ServerGroups;
 using GALLANIX.Util.CommcellEntityCache.Device;

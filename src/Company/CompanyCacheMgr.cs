@@ -12,9 +12,7 @@ using EVGuiMsg;
 
 using CacheModel = GALLANIX.Util.CommcellEntityCache.Model;
 using GALLANIX.Util.CommcellEntityCache.Helper;
-using GALLANIX.Util.CommcellEntityCache.Company.IndexBuilder;
 using GALLANIX.Util.CommcellEntityCache.Security;
-using WebModel = GALLANIX.WebServer.Models;
 using model = GALLANIX.WebServer;
 using GALLANIX.Util.CommcellEntityCache.Model;
 

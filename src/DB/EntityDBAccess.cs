@@ -11,6 +11,8 @@ using MongoDB.Driver;
 
 namespace GALLANIX.Util.CommcellEntityCache.DB
 {
+    using Company = GALLANIX.Util.CommcellEntityCache.Model.Company;
+    using Device = GALLANIX.Util.CommcellEntityCache.Model.Device;
     /// <summary>
     /// Manages one process-wide MongoDB connection for the entity cache. The client, database and
     /// client id are static, so every instance shares them and whichever instance runs Setup first
@@ -139,7 +141,7 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
                     }
                     else
                     {
-                        List<String> collectionNames = db.ListCollectionNames(null, op_ct.Token) != null ? db.ListCollectionNames(null).ToList() : new List<String>();
+                        List<String> collectionNames = db.ListCollectionNames(null, op_ct.Token) != null ? db.ListCollectionNames((ListCollectionNamesOptions)null).ToList() : new List<String>();
 
                         if (collectionNames?.Count > 0)
                             return collectionNames.Contains(collName);
@@ -299,7 +301,7 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
         /// </summary>
         protected void InitializeCollections()
         {
-            List<String> collNames = db.ListCollectionNames(null) != null ? db.ListCollectionNames(null).ToList() : new List<String>();
+            List<String> collNames = db.ListCollectionNames((ListCollectionNamesOptions)null) != null ? db.ListCollectionNames((ListCollectionNamesOptions)null).ToList() : new List<String>();
             // The names are processed in parallel. Collections are independent of one another, and
             // the snapshot list is only read here, never modified.
             System.Threading.Tasks.Parallel.ForEach(Collection.GetAllCollectionNames(), (collName) =>

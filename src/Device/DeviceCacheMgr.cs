@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using AppMsg;
-using AppTypes;
-using XmlManagedMsgBaseHandler;
 using CvEntitiesMsg;
-using EnumsAndConst;
 using XmlManagedMsg;
 using GALLANIX.Util.CommcellEntityCache.Helper;
 using GALLANIX.Util.CommcellEntityCache.Model;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using GALLANIX.WebServer.Services;
 using CvEntitiesMsg;
 using XmlManagedMsg;
+using GALLANIX.Util.CommcellEntityCache.Constants;
 
 namespace GALLANIX.Util.CommcellEntityCache.Helper
 {

@@ -1,4 +1,3 @@
-using ApiMsg = Generated_Messages.GUIServices.Common;
 using System.Collections.Generic;
 using MongoDB.Bson;
 using Model = GALLANIX.Util.CommcellEntityCache.Model;
@@ -9,9 +8,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using GALLANIX.Util.CommcellEntityCache.Query;
 using System;
-using CvEntitiesMsg = Generated_Messages.Cloud.CloudEntities;
 using GALLANIX.Util.CommcellEntityCache.DB;
-using GALLANIX.Util.CommcellEntityCache.Log;
 
 namespace GALLANIX.Util.CommcellEntityCache.Plans
 {

@@ -9,6 +9,7 @@ using MongoDB.Driver;
 using System.Text.RegularExpressions;
 using AppMsg;
 using MongoDB.Bson;
+using SortDirection = AppMsg.SortDirection;
 
 namespace GALLANIX.Util.CommcellEntityCache.Query
 {

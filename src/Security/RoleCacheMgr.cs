@@ -1,10 +1,8 @@
 using GALLANIX.Util.CommcellEntityCache.Helper;
-using CvEntitiesMsg = CVEntitiesMsg.CVAMgrCommonMsg.CVEntitiesMsg;
 using System.Collections.Generic;
 using System.Linq;
 using System;
 
-using SecurityMsg = CVAppMgrCppSharp.CVApp.CVAMsg;
 using Models = GALLANIX.Util.CommcellEntityCache.Model;
 
 namespace GALLANIX.Util.CommcellEntityCache.Security

@@ -1,6 +1,4 @@
-using AppMsg = CVAppMgrCppSharp.CVApp.CVAMsg;
 using Model = GALLANIX.Util.CommcellEntityCache.Model;
-using CvEntitiesMsg = CVEntitiesMsg.CVAMgrCommonMsg.CVEntitiesMsg;
 using GALLANIX.Util.CommcellEntityCache.Helper;
 using System.Collections.Generic;
 using System.Threading;
@@ -9,7 +7,6 @@ using System;
 using MongoDB.Driver;
 using GALLANIX.Util.CommcellEntityCache.Servers;
 using GALLANIX.WebServer.Services;
-using ApiMsg = GALLANIX.Messaging.EntityChangeTrackingAPI.Services.CVEntityChangeTrackingEventMsg;
 
 namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
 {

@@ -3,12 +3,6 @@ using GALLANIX.Util.CommcellEntityCache.Helper;
 using GALLANIX.Util.CommcellEntityCache.Model;
 using GALLANIX.WebServer.Services;
 using MongoDB.Driver;
-using AppMsg = ApplicationManagement;
-using cclib = CVCCLib_MS;
-using CommonMsg = Configuration.CommonMessages;
-using queryEngine = CVJobMgmtQueryEngine;
-using queryEngineInterface = CVJobMgmtQueryEngineInterface;
-using CvEntitiesMsg = CVEntities;
 
 namespace GALLANIX.Util.CommcellEntityCache.Servers
 {

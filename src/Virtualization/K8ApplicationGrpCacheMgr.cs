@@ -1,7 +1,6 @@
 using GALLANIX.WebServer.Services;
 using MongoDB.Driver;
 using GALLANIX.Util.CommcellEntityCache.DB;
-using static CvVirtualEntitiesMsg;
 
 namespace GALLANIX.Util.CommcellEntityCache.Virtualization
 {

@@ -1,16 +1,10 @@
 using System.Collections.Generic;
-using CvEntitiesMsg = CVXmlManagedMsgStandard.CVXmlManagedMsgStandard;
 using GALLANIX.Util.CommcellEntityCache.Model;
-using GALLANIX.Util.CommcellEntityCache.FieldMap;
 using GALLANIX.Util.CommcellEntityCache.Helper;
-using AppMsg = CVXmlManagedMsgBaseStandard.CVXmlManagedMsgBaseStandard;
-using CSMessageBase = System.Object;
-using CommonMsg = CVXmlManagedMsgBaseStandard.CVXmlManagedMsgBaseStandard;
 using System;
 using GALLANIX.Util.CommcellEntityCache.Constants;
 using MongoDB.Driver;
 using System.Linq;
-using ApiMsg = CVXmlManagedMsgStandard.CVXmlManagedMsgStandard;
 using GALLANIX.WebServer.Services;
 
 namespace GALLANIX.Util.CommcellEntityCache.Virtualization
@@ -55,7 +49,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
             fieldMap = new VMFieldMap();
         }
 
-        internal override ProcessingInfoBase CreateGETResponse(List<CommonMsg.VMStatusInfo> cacheResponse, int cacheRetCount)
+        internal override ProcessingInfoBase CreateGETResponse(List<AppMsg.VMStatusInfo> cacheResponse, int cacheRetCount)
         {
             return new AppMsg.VMStatusInfoResp()
             {
@@ -102,17 +96,17 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
             base.UpdateEntities(userId,entities, payload);
         }
 
-        internal override CommonMsg.VMStatusInfo GetEntityFromModel(VM model)
+        internal override AppMsg.VMStatusInfo GetEntityFromModel(VM model)
         {
             return model.vmStatusInfoList;
         }
 
-        internal override List<CommonMsg.VMStatusInfo> GetEntityListFromResponse(CSMessageBase response)
+        internal override List<AppMsg.VMStatusInfo> GetEntityListFromResponse(CSMessageBase response)
         {
             return (response as AppMsg.VMStatusInfoResp).vmStatusInfoList;
         }
 
-        internal override int GetIDFromEntity(CommonMsg.VMStatusInfo entity)
+        internal override int GetIDFromEntity(AppMsg.VMStatusInfo entity)
         {
             return entity.client.clientId;
         }

@@ -1,10 +1,5 @@
 using GALLANIX.Util.CommcellEntityCache.Model;
-using GALLANIX.Util.CommcellEntityCache.FieldMap;
 using GALLANIX.Util.CommcellEntityCache.Helper;
-using AppMsg = CVXmlManagedMsgBaseStandard.CVXmlManagedMsgBaseStandard;
-using CSMessageBase = System.Object;
-using CommonMsg = CVXmlManagedMsgBaseStandard.CVXmlManagedMsgBaseStandard;
-using CvEntitiesMsg = CVXmlManagedMsgStandard.CVXmlManagedMsgStandard;
 using System;
 using GALLANIX.Util.CommcellEntityCache.Constants;
 

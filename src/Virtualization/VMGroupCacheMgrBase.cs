@@ -7,12 +7,6 @@ using GALLANIX.Util.CommcellEntityCache.Helper;
 using GALLANIX.Util.CommcellEntityCache.Model;
 using GALLANIX.WebServer.Services;
 using MongoDB.Driver;
-using AppMsg = ApplicationManagement;
-using cclib = CVCCLib_MS;
-using CommonMsg = Configuration.CommonMessages;
-using queryEngine = CVJobMgmtQueryEngine;
-using queryEngineInterface = CVJobMgmtQueryEngineInterface;
-using CvEntitiesMsg = CVEntities;
 namespace GALLANIX.Util.CommcellEntityCache.Virtualization
 {
 
@@ -127,7 +121,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
         /// <param name="entities">Entity list to update Dependant database(ex: K8_App, VM)</param>
         /// <param name="newEntities">List to verify existing Dependant database(ex: K8_App, VM) to do operation based on that(Can be null for certain cases which do not need this logic)</param>
         /// <param name="payload">Customized payload to do Dependant collection operations if needed(Can be null for certain cases which do not need this logic)</param>
-        internal override void UpdateDependantEntities(List<AppMsg.SubClientInfo> entities, List<AppMsg.SubClientInfo> newEntities = null, EntityChangeTrackingEventPayLoad payload = null)
+        internal override void UpdateDependantEntities(List<AppMsg.SubClientInfo> entities, List<AppMsg.SubClientInfo> newEntities = null, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
             //depended on primaryCacheType
             IMongoCollection<VM> dependentCacheDBCollection;

@@ -1,17 +1,10 @@
 using System.Collections.Generic;
 using GALLANIX.Util.CommcellEntityCache.Model;
-using GALLANIX.Util.CommcellEntityCache.FieldMap;
 using GALLANIX.Util.CommcellEntityCache.Helper;
-using GALLANIX.Util.CommcellEntityCache.Authentication;
 using GALLANIX.Util.CommcellEntityCache.Constants;
-using ApiMsg = CVXmlManagedMsgStandard.CVXmlManagedMsgStandard;
-using AppMsg = CVXmlManagedMsgBaseStandard.CVXmlManagedMsgBaseStandard;
-using CvEntitiesMsg = CVXmlManagedMsgStandard.CVXmlManagedMsgStandard;
-using CommonMsg = CVXmlManagedMsgBaseStandard.CVXmlManagedMsgBaseStandard;
 using MongoDB.Driver;
 using MongoDB.Bson;
 using System.Linq;
-using CSMessageBase = System.Object;
 using System.Threading.Tasks;
 using System;
 using GALLANIX.WebServer.Services;
@@ -35,7 +28,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
         /// cacheRetCount becomes filterQueryCount, so it is the count of all matches for the query,
         /// not just the length of cacheResponse.
         /// </summary>
-        internal override ProcessingInfoBase CreateGETResponse(List<CommonMsg.VSPseudoClientInfo> cacheResponse, int cacheRetCount)
+        internal override ProcessingInfoBase CreateGETResponse(List<AppMsg.VSPseudoClientInfo> cacheResponse, int cacheRetCount)
         {
             return new AppMsg.VSPseudoClientsResponse()
             {
@@ -44,7 +37,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
             };
         }
 
-        internal override CommonMsg.VSPseudoClientInfo GetEntityFromModel(VirtualServer model)
+        internal override AppMsg.VSPseudoClientInfo GetEntityFromModel(VirtualServer model)
         {
             return model.VSPseudoClientsList;
         }
@@ -53,12 +46,12 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
         /// Casts with "as", so a response of any other type gives a null reference rather than a
         /// cast exception.
         /// </summary>
-        internal override List<CommonMsg.VSPseudoClientInfo> GetEntityListFromResponse(CSMessageBase response)
+        internal override List<AppMsg.VSPseudoClientInfo> GetEntityListFromResponse(CSMessageBase response)
         {
             return (response as AppMsg.VSPseudoClientsResponse).VSPseudoClientsList;
         }
 
-        internal override int GetIDFromEntity(CommonMsg.VSPseudoClientInfo entity)
+        internal override int GetIDFromEntity(AppMsg.VSPseudoClientInfo entity)
         {
             return entity.client.clientId;
         }
@@ -76,7 +69,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
         /// Renames only: when newEntities is given, only clients whose display name changed are
         /// propagated. A payload makes this a no-op.
         /// </summary>
-        internal override void UpdateDependantEntities(List<CommonMsg.VSPseudoClientInfo> entities, List<CommonMsg.VSPseudoClientInfo> newEntities, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
+        internal override void UpdateDependantEntities(List<AppMsg.VSPseudoClientInfo> entities, List<AppMsg.VSPseudoClientInfo> newEntities, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
             IMongoCollection<VMGroup> dependentVMGroupCache;
             CacheType depVMGrpCacheType;

@@ -1,0 +1,36 @@
+using GALLANIX.Util.CommcellEntityCache.Model;
+using GALLANIX.Util.CommcellEntityCache.Query;
+using GALLANIX.WebServer.Handlers;
+using GALLANIX.WebServer.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using MongoDB.Driver;
+using Xunit;
+
+namespace CommcellEntityCache.Tests
+{
+    public class QueryParserTests
+    {
+        public QueryParserTests()
+        {
+            CVWebHandlerBase.ServiceProvider ??= new ServiceCollection()
+                .AddSingleton<ICVEntityCacheLoggerService>(new CacheLogger(Severity.Warning))
+                .BuildServiceProvider();
+        }
+
+        [Fact]
+        public void QueryParametersBecomeTheMongoQuery()
+        {
+            var req = new QueryParser(new StringValues("name:eq:srv1"), null, null, "name:-1", "2", "5", null, null).Build();
+            QueryDefinition<Server> query = QueryBuilder<Server>.BuildQuery(req);
+
+            var args = new RenderArgs<Server>(BsonSerializer.LookupSerializer<Server>(), BsonSerializer.SerializerRegistry);
+            Assert.Equal(BsonDocument.Parse("{ '$or' : [{ 'clientProperties.client.clientEntity.displayName' : 'srv1' }] }"), query.filter.Render(args));
+            Assert.Equal(BsonDocument.Parse("{ 'clientProperties.client.clientEntity.displayName' : -1 }"), query.sortDef.Render(args));
+            Assert.Equal(2, query.offset);
+            Assert.Equal(5, query.limit);
+        }
+    }
+}
