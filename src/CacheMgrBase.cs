@@ -260,18 +260,19 @@ namespace GALLANIX.Util.CommcellEntityCache
 
         /// <summary>
         /// Fetches every entity of this cache from the central server as the admin user; the cache
-        /// then holds exactly those. False when the central server gives no answer.
+        /// then holds exactly those. False when the central server gives no entity list.
         /// </summary>
         internal override bool RefreshCache()
         {
             CSMessageBase response = GetResponseFromCSDB(primaryCacheType, AuthDBRef.GetAdminUserId());
-            if (response == null)
+            List<TEntity> entities = response == null ? null : GetEntityListFromResponse(response);
+            if (entities == null)
             {
                 CacheLogger.Write(Severity.Error, $"No {cacheName}s received from the central server. Cache left as it was.");
                 return false;
             }
 
-            List<int> entityIds = (GetEntityListFromResponse(response) ?? new List<TEntity>()).Select(GetIDFromEntity).ToList();
+            List<int> entityIds = entities.Select(GetIDFromEntity).ToList();
             AddEntitiesToCache(response);
             DeleteResult result = cacheCollection.DeleteMany(Builders<TModel>.Filter.Nin(x => x._id, entityIds));
             CacheLogger.Write(Severity.Info, $"Refreshed {cacheName} cache with [{entityIds.Count}] entities; [{result.DeletedCount}] stale ones removed");

@@ -135,14 +135,15 @@ namespace GALLANIX.Util.CommcellEntityCache
         }
 
         /// <summary>
-        /// Any exception from a refresh turns caching off through CacheConfig; the loop in
-        /// ExecuteAsync still calls this again after the next sleep.
+        /// A refresh that completes turns caching on and any exception from a refresh turns it off
+        /// through CacheConfig; the loop in ExecuteAsync still calls this again after the next sleep.
         /// </summary>
         private void RefreshCommcellEntityCache()
         {
             try
             {
                 SyncCache();
+                CacheConfig.EnableCaching();
             }
             catch (Exception e)
             {

@@ -1,8 +1,5 @@
 using GALLANIX.Util.CommcellEntityCache.Model;
 using GALLANIX.Util.CommcellEntityCache.Query;
-using GALLANIX.WebServer.Handlers;
-using GALLANIX.WebServer.Services;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
@@ -11,15 +8,9 @@ using Xunit;
 
 namespace CommcellEntityCache.Tests
 {
+    [Collection(nameof(CacheHost))]
     public class QueryParserTests
     {
-        public QueryParserTests()
-        {
-            CVWebHandlerBase.ServiceProvider ??= new ServiceCollection()
-                .AddSingleton<ICVEntityCacheLoggerService>(new CacheLogger(Severity.Warning))
-                .BuildServiceProvider();
-        }
-
         [Fact]
         public void QueryParametersBecomeTheMongoQuery()
         {
