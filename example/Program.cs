@@ -3,7 +3,10 @@
 // service interfaces, runs DataSyncMgr as a hosted service, hands CVWebHandlerBase the service
 // provider and maps a few routes onto QueryParser and CacheReqProcessor.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using ApiMsg;
 using AppMgrCppSharp;
 using CentralServer;
 using GALLANIX.Util.CommcellEntityCache;
@@ -15,6 +18,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
 
 EntityCacheApp.Build(args).Run();
 
@@ -53,6 +57,41 @@ public static class EntityCacheApp
             mongoDBConnectionStatus = centralServer.LastMongoDBConnectionStatus
         }));
 
+        app.MapGet("/cache/search", (int userId, HttpRequest request) =>
+        {
+            var cacheTypes = new List<CacheType>();
+            foreach (string name in Names(request.Query["searchTypes"]))
+            {
+                if (Enum.TryParse(name, true, out GlobalEntitySearchType searchType) &&
+                    CacheReqProcessor.Instance.GetCacheTypeForGlobalSearchType(searchType, out CacheType cacheType))
+                {
+                    cacheTypes.Add(cacheType);
+                }
+            }
+            return Answer(CacheReqProcessor.Instance.ProcessGlobalSearchReq(cacheTypes, userId, Parse(request.Query))
+                ?.ToDictionary(r => r.Key, r => (object)r.Value));
+        });
+
+        app.MapGet("/cache/count", (int userId, HttpRequest request) =>
+            Answer(CacheReqProcessor.Instance.ProcessGETEntityCountReq(CacheTypes(request.Query), userId, Parse(request.Query))));
+
+        app.MapGet("/cache/groupby", (int userId, HttpRequest request) =>
+        {
+            ApiMsg.CommcellEntityListReq req = Parse(request.Query);
+            req.groupByCriteria.groupByAttrList.AddRange(Names(request.Query["groupBy"]));
+            return Answer(CacheReqProcessor.Instance.ProcessGETEntityCountGroupByField(CacheTypes(request.Query), userId, req));
+        });
+
+        app.MapPost("/cache/entities/{operation}", async (string operation, int userId, HttpRequest request) =>
+        {
+            if (!Enum.TryParse(operation, true, out CommonMsg.OperationType opType))
+            {
+                return Results.NotFound();
+            }
+            EntityOperation body = await request.ReadFromJsonAsync<EntityOperation>(CentralServerStandIn.JsonOptions);
+            return Answer(new { result = CacheReqProcessor.Instance.ProcessEntityOperation(userId, opType, body.entities, body.payload) });
+        });
+
         app.MapGet("/cache/{cacheType}", (string cacheType, int userId, HttpRequest request) =>
             Enum.TryParse(cacheType, true, out CacheType type)
                 ? Answer(CacheReqProcessor.Instance.ProcessGETEntityReq(type, userId, Parse(request.Query)))
@@ -67,8 +106,27 @@ public static class EntityCacheApp
             query["search"], query["hardRefresh"]).Build();
     }
 
+    private static IEnumerable<string> Names(StringValues values)
+    {
+        return values.SelectMany(v => v.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+    }
+
+    private static List<CacheType> CacheTypes(IQueryCollection query)
+    {
+        return Names(query["types"]).Select(name => Enum.Parse<CacheType>(name, true)).ToList();
+    }
+
     private static IResult Answer(object response)
     {
         return Results.Json(response, CentralServerStandIn.JsonOptions);
+    }
+
+    /// <summary>
+    /// The body of an entity operation: the entities and an optional change tracking payload.
+    /// </summary>
+    public class EntityOperation
+    {
+        public List<CvEntitiesMsg.GenericEntity> entities { get; set; }
+        public ApiMsg.EntityChangeTrackingEventPayLoad payload { get; set; }
     }
 }

@@ -83,6 +83,7 @@ namespace CommcellEntityCache.Tests
         [InlineData("companyId:nin:0,12", new[] { 101, 103 })]
         [InlineData("name:contains:ALP", new[] { 101 })]
         [InlineData("name:notContains:srv", new[] { 103, 104, 105, 106 })]
+        [InlineData("name:startsWith:s", new[] { 101, 102 })]
         [InlineData("client.clientEntity.hostName:eq:null", new int[0])]
         public void EachFilterOperatorSelectsItsServers(string fq, int[] expected)
         {

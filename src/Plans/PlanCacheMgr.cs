@@ -47,8 +47,8 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
         }
 
         /// <summary>
-        /// entityList holds the plans whose names went into the dependent caches. newEntityList,
-        /// when given, holds the fresh copies used to find the ones that were renamed.
+        /// entityList holds the fresh plans whose names go into the dependent caches. newEntityList,
+        /// when given, holds the cached copies from before the change, used to find the renamed ones.
         /// </summary>
         internal override void UpdateDependantEntities(List<ApiMsg.PlanSummary> entityList, List<ApiMsg.PlanSummary> newEntityList, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
@@ -65,11 +65,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
             {
                 Dictionary<int, string> planID2NameDict = newEntityList.ToDictionary(x => x.plan.planId, x => x.plan.planName);
 
-                // Only plans whose cached name differs from the name in newEntityList go on, so a
+                // Only plans whose fresh name differs from the name in newEntityList go on, so a
                 // summary-only change does not touch dependant caches. The indexer throws
                 // KeyNotFoundException if an entity in entityList has no planId in newEntityList.
-                // Example: cached {7:"Gold", 9:"Silver"} and new {7:"Gold", 9:"Bronze"} leave only
-                // plan 9, and it carries the old name "Silver".
+                // Example: fresh {7:"Gold", 9:"Bronze"} and cached {7:"Gold", 9:"Silver"} leave only
+                // plan 9, and it carries the new name "Bronze".
                 planSummaryList = entityList?.Where(s => planID2NameDict[s.plan.planId] != s.plan.planName)?.ToList();
                 
                 CacheLogger.Write(Severity.Information, $" [{planSummaryList?.Count ?? 0}]  out of [{entityList?.Count ?? 0}] {cacheName} updates will be proccesed for UpdateDepedantEntities operation.", nameof(UpdateDependantEntities));

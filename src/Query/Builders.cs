@@ -495,7 +495,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                                         var regEx = querySegments[2];
                                         if (string.Compare(filterOp, "startsWith", true) == 0)
                                         {
-                                            regEx = regEx + "*";
+                                            regEx = "^" + regEx;
                                         }
                                         else if (string.Compare(filterOp, "notContains", true) == 0)
                                         {
@@ -560,7 +560,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                                 var filterOp = segments[1].ToLower();
                                 if (string.Compare(filterOp, "startsWith", true) == 0)
                                 {
-                                    predicate = predicate + "*";
+                                    predicate = "^" + predicate;
                                 }
                                 else if (string.Compare(filterOp, "notContains", true) == 0)
                                 {

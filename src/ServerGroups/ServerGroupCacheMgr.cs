@@ -5,6 +5,7 @@ using System.Threading;
 using System.Linq;
 using System;
 using MongoDB.Driver;
+using MongoDB.Driver.Linq;
 using GALLANIX.Util.CommcellEntityCache.Servers;
 using GALLANIX.WebServer.Services;
 
@@ -100,9 +101,9 @@ namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
             {
                 //Update Server Group in Server Cache
                 var _filterExpression = Builders<Model.Server>.Filter.ElemMatch(s => s.clientProperties.clientGroups, cg => cg.clientGroupId == serverGroup.clientGroupId);
-                // Index -1 maps to MongoDB's positional operator, which renames only the array
+                // FirstMatchingElement maps to MongoDB's positional operator, which renames only the array
                 // element matched by the ElemMatch filter above in each server.
-                var _updateExpression = Builders<Model.Server>.Update.Set(s => s.clientProperties.clientGroups[-1].clientGroupName, serverGroup.clientGroupName);
+                var _updateExpression = Builders<Model.Server>.Update.Set(s => s.clientProperties.clientGroups.FirstMatchingElement().clientGroupName, serverGroup.clientGroupName);
 
                 // Only the Server collection is renamed here, while the delete path below also
                 // clears links in the file-server, archive-server and Epic-client collections.

@@ -210,7 +210,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
                 if (primaryCacheType == CacheType.K8_CLUSTER)
                 {
                     dependentCacheCollection = cacheDbAccess.K8ApplicationGrp;
-                    dependentEntitiesCacheMgr = K8ApplicationCacheMgr.Instance;
+                    dependentEntitiesCacheMgr = K8ApplicationGrpCacheMgr.Instance;
                     depVMGrpCacheType = CacheType.K8_APPGROUP;
                 }
                 else if (primaryCacheType == CacheType.HYPERVISOR)

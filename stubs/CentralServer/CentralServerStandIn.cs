@@ -43,7 +43,55 @@ namespace CentralServer
 
         public CommcellData Read()
         {
-            return JsonSerializer.Deserialize<CommcellData>(File.ReadAllText(dataFile), JsonOptions);
+            CommcellData data = JsonSerializer.Deserialize<CommcellData>(File.ReadAllText(dataFile), JsonOptions);
+            JoinNames(data);
+            return data;
+        }
+
+        /// <summary>
+        /// A company's, plan's or server group's name is kept once, with it, as in the central
+        /// server's database; every entity that refers to one is answered with its current name.
+        /// </summary>
+        private static void JoinNames(CommcellData data)
+        {
+            Dictionary<int, string> companyNames = data.companies.ToDictionary(c => (int)c.shortName.id, c => c.connectName);
+            Dictionary<int, string> planNames = data.plans.ToDictionary(p => p.plan.planId, p => p.plan.planName);
+            Dictionary<int, string> groupNames = data.serverGroups.ToDictionary(g => g.clientGroup.clientGroupId, g => g.name);
+
+            IEnumerable<EntityBaseInfo> companyRefs = data.clients.Select(c => c.properties.client.clientEntity.entityInfo)
+                .Concat(data.vms.Select(v => v.client.entityInfo))
+                .Concat(data.vmGroups.Select(g => g.subClientEntity.entityInfo))
+                .Concat(data.hypervisors.Select(h => h.properties.client.entityInfo))
+                .Concat(data.devices.Select(d => d.client.entityInfo))
+                .Concat(data.users.Select(u => u.userEntity.entityInfo))
+                .Concat(data.userGroups.Select(g => g.userGroupEntity.entityInfo))
+                .Concat(data.roles.Select(r => r.role.entityInfo))
+                .Concat(data.plans.Select(p => p.plan.entityInfo))
+                .Concat(data.serverGroups.Select(g => g.clientGroup.entityInfo));
+            foreach (EntityBaseInfo info in companyRefs.Where(i => i != null && companyNames.ContainsKey(i.companyId)))
+            {
+                info.companyName = companyNames[info.companyId];
+            }
+
+            IEnumerable<PlanEntity> planRefs = data.clients.Select(c => c.properties.clientProps?.plan)
+                .Concat(data.clients.SelectMany(c => c.properties.client.idaList ?? new List<IdaInfo>()).Select(i => i.summary?.defaultBackupset?.planEntity))
+                .Concat(data.vms.Select(v => v.plan))
+                .Concat(data.vmGroups.Select(g => g.planEntity))
+                .Concat(data.devices.Select(d => d.plan))
+                .Concat(data.users.Select(u => u.plan))
+                .Concat(data.userGroups.Select(g => g.plan))
+                .Concat(data.plans.Select(p => p.parent));
+            foreach (PlanEntity plan in planRefs.Where(p => p != null && planNames.ContainsKey(p.planId)))
+            {
+                plan.planName = planNames[plan.planId];
+            }
+
+            IEnumerable<ClientGroupEntity> groupRefs = data.clients.SelectMany(c => c.properties.clientGroups ?? new List<ClientGroupEntity>())
+                .Concat(data.serverGroups.Select(g => g.clientGroup));
+            foreach (ClientGroupEntity group in groupRefs.Where(g => groupNames.ContainsKey(g.clientGroupId)))
+            {
+                group.clientGroupName = groupNames[group.clientGroupId];
+            }
         }
 
         #region Users and permissions

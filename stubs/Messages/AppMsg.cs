@@ -32,7 +32,7 @@ namespace AppMsg
         public int jobID { get; set; }
         public int commCellID { get; set; }
         public int status { get; set; }
-        public string failureReasonIds { get; set; }
+        public List<string> failureReasonIds { get; set; }
         public string failureReasonMessageEnglish { get; set; }
     }
 
