@@ -9,6 +9,7 @@ using GALLANIX.Util.CommcellEntityCache.DB;
 using GALLANIX.Util.CommcellEntityCache.Query;
 using Microsoft.Extensions.Primitives;
 using MongoDB.Bson;
+using MongoDB.Driver;
 using Xunit;
 
 namespace CommcellEntityCache.Tests
@@ -55,6 +56,22 @@ namespace CommcellEntityCache.Tests
             Assert.True(CacheConfig.IsCachingEnabled());
             Assert.True(EntityDBAccess.IsDBAlive());
             Assert.All(expected, e => Assert.Equal(e.Value, db.GetCollection<BsonDocument>(Collection.GetCollectionName(e.Key)).CountDocuments(new BsonDocument())));
+        }
+
+        [Fact]
+        public void SetupMakesTheCollectionsAndIndexesAndDropsTheDeprecatedOnes()
+        {
+            IMongoDatabase db = new EntityDBAccess().DB;
+            db.CreateCollection("Job");
+
+            Assert.True(new EntityDBAccess().Setup());
+
+            List<string> names = db.ListCollectionNames().ToList();
+            Assert.Empty(Collection.GetAllCollectionNames().Except(names));
+            Assert.DoesNotContain("Job", names);
+            var serverIndexes = db.GetCollection<BsonDocument>("Server").Indexes.List().ToList().Select(i => i["key"].AsBsonDocument.Names.Single());
+            Assert.Equal(new[] { "_id", "clientProperties.client.clientEntity.clientId", "clientProperties.client.clientEntity.clientName",
+                "clientProperties.client.clientEntity.displayName" }, serverIndexes.OrderBy(n => n));
         }
 
         [Fact]

@@ -31,7 +31,6 @@ namespace CvEntitiesMsg
         public EntityType _type_ { get; set; }
         public int entityType { get; set; }
         public int entityId { get; set; }
-        public string entityName { get; set; }
         public int clientId { get; set; }
         public int applicationId { get; set; }
         public int appGroupId { get; set; }
