@@ -83,9 +83,8 @@ namespace GALLANIX.Util.CommcellEntityCache
                             {
                                 //Cache refresh loop
                                 bool checkMongoHealth = true;
-                                // Never exits and ignores stoppingToken, so this thread runs until
-                                // the process ends.
-                                while (true)
+                                // Runs until the host stops the service and cancels stoppingToken.
+                                while (!stoppingToken.IsCancellationRequested)
                                 {
                                     if (checkMongoHealth)
                                     {
@@ -96,8 +95,8 @@ namespace GALLANIX.Util.CommcellEntityCache
                                     CacheLogger.Write(Severity.Info,
                                         $"Commcell Entity cache to be refreshed in [{4}] hours. Sleeping...");
 
-                                    //Sleep for 4 hours
-                                    Thread.Sleep(4 * 60 * 60 * 1000);
+                                    //Sleep for 4 hours, or until the service stops
+                                    await Task.Delay(4 * 60 * 60 * 1000, stoppingToken);
 
                                     //Refresh Commcell entity cache
                                     RefreshCommcellEntityCache();
@@ -130,8 +129,8 @@ namespace GALLANIX.Util.CommcellEntityCache
         /// <returns></returns>
         public async override Task StopAsync(CancellationToken stoppingToken)
         {
+            await base.StopAsync(stoppingToken);
             CacheLogger.Write(Severity.Debug, $"Background thread to initialize Commcell Entity caching cleaned up.");
-            await Task.Delay(1);
         }
 
         /// <summary>

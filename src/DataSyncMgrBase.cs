@@ -39,9 +39,8 @@ namespace GALLANIX.Util.CommcellEntityCache
         /// <returns></returns>
         public virtual Task StartAsync(CancellationToken cancellationToken)
         {
-            // The started task is not stored in _task, so StopAsync returns at once and never
-            // waits on ExecuteAsync.
-            Task.Factory.StartNew(() => ExecuteAsync(_stopCts.Token));
+            // _task is ExecuteAsync's own task, so StopAsync can cancel it and wait for it to end.
+            _task = Task.Factory.StartNew(() => ExecuteAsync(_stopCts.Token)).Unwrap();
 
             return Task.CompletedTask;
         }

@@ -61,10 +61,10 @@ namespace CommcellEntityCache.Tests
             var cacheTypes = new[] { GlobalEntitySearchType.ET_User, GlobalEntitySearchType.ET_Plan, GlobalEntitySearchType.ET_Commcell }
                 .Select(t => CacheReqProcessor.Instance.GetCacheTypeForGlobalSearchType(t, out CacheType c) ? c : CacheType.NONE).ToList();
 
-            var found = CacheReqProcessor.Instance.ProcessGlobalSearchReq(cacheTypes, Bob, Query(search: "name:contains:[ao]"));
+            var found = CacheReqProcessor.Instance.ProcessGlobalSearchReq(cacheTypes, Bob, Query(search: "name:contains:a"));
 
-            Assert.Equal(new[] { "amy", "bob" }, ((GetUserPropertiesResponse)found[CacheType.USER]).users.Select(u => u.userEntity.userName).OrderBy(n => n));
-            Assert.Equal(new[] { "Gold" }, ((GetPlanSummaryResp)found[CacheType.PLAN]).plans.Select(p => p.plan.planName));
+            Assert.Equal(new[] { "amy" }, ((GetUserPropertiesResponse)found[CacheType.USER]).users.Select(u => u.userEntity.userName));
+            Assert.Empty(((GetPlanSummaryResp)found[CacheType.PLAN]).plans);
             Assert.Equal(new[] { "srv-alpha" }, ((GetClientPropertiesResponse)found[CacheType.SERVER]).clientProperties.Select(c => c.client.clientEntity.displayName));
         }
 
@@ -285,6 +285,14 @@ namespace CommcellEntityCache.Tests
                 Assert.Equal("Acme Corp", VM(107).client.entityInfo.companyName);
                 Assert.Equal("Acme Corp", List<GetUserPropertiesResponse>(CacheType.USER, "username:eq:bob").users.Single().userEntity.entityInfo.companyName);
                 Assert.Equal("Globex", Server(102).client.clientEntity.entityInfo.companyName);
+
+                // A company cached without a domain name is renamed as well.
+                host.EditData(d => d.companies.Single(c => c.shortName.id == 12).shortName.domainName = null);
+                Operate(OperationType.UPDATE, EntityType.ET_COMPANY, 12);
+                host.EditData(d => d.companies.Single(c => c.shortName.id == 12).connectName = "Globex Inc");
+                Operate(OperationType.UPDATE, EntityType.ET_COMPANY, 12);
+
+                Assert.Equal("Globex Inc", Server(102).client.clientEntity.entityInfo.companyName);
             }
             finally
             {

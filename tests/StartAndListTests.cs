@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using AppMsg;
 using GALLANIX.Util.CommcellEntityCache;
 using GALLANIX.Util.CommcellEntityCache.DB;
@@ -101,6 +103,7 @@ namespace CommcellEntityCache.Tests
         [InlineData("name:contains:ALP", new[] { 101 })]
         [InlineData("name:notContains:srv", new[] { 103, 104, 105, 106 })]
         [InlineData("name:startsWith:s", new[] { 101, 102 })]
+        [InlineData("name:contains:srv.", new int[0])]
         [InlineData("client.clientEntity.hostName:eq:null", new int[0])]
         public void EachFilterOperatorSelectsItsServers(string fq, int[] expected)
         {
@@ -124,6 +127,25 @@ namespace CommcellEntityCache.Tests
             Assert.Equal("srv-alpha", server.client.clientEntity.displayName);
             Assert.Null(server.client.clientEntity.clientName);
             Assert.Null(server.clientGroups);
+        }
+
+        [Fact]
+        public void PlanListCarriesTheAssociatedEntityCountsOfThePlansThatHaveOne()
+        {
+            try
+            {
+                host.EditData(d => d.plans.Single(p => p.plan.planId == 23).isnumAssocEntitiesSet = false);
+                var req = new QueryParser(StringValues.Empty, null, null, "name:1", null, null, null, "true").Build();
+
+                var plans = ((ApiMsg.GetPlanSummaryResp)CacheReqProcessor.Instance.ProcessGETEntityReq(CacheType.PLAN, host.AdminUserId, req)).plans;
+
+                Assert.Equal(new[] { ("Bronze", false), ("Gold", true), ("Silver", true) }, plans.Select(p => (p.plan.planName, p.isnumAssocEntitiesSet)));
+                Assert.Equal(new[] { 6, 3 }, plans.Skip(1).Select(p => p.numAssocEntities));
+            }
+            finally
+            {
+                host.Restore();
+            }
         }
 
         [Fact]
@@ -161,6 +183,21 @@ namespace CommcellEntityCache.Tests
                 host.Restore();
                 CacheConfig.EnableCaching();
             }
+        }
+
+        [Fact]
+        public void StopEndsTheRefreshLoop()
+        {
+            var loop = (Task)typeof(DataSyncMgrBase).GetField("_task", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.DataSync);
+            Assert.NotNull(loop);
+            Assert.False(loop.IsCompleted);
+
+            using (var hostStopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            {
+                host.DataSync.StopAsync(hostStopTimeout.Token).Wait();
+            }
+
+            Assert.True(loop.IsCompleted);
         }
 
         [Fact]

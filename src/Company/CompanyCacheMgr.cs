@@ -460,8 +460,8 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 					List<UMDSProvider> changedCompanies = cacheDbAccess.Company.Find(updatedCompanyFilter).ToList()
 																			.Select(x => x.providers)
 																			.Where(x => oldProviders.ContainsKey(x.shortName.id) &&
-																				(!oldProviders[x.shortName.id].shortName.domainName.Equals(x.shortName.domainName) ||
-																				 !oldProviders[x.shortName.id].connectName.Equals(x.connectName)))
+																				(!string.Equals(oldProviders[x.shortName.id].shortName.domainName, x.shortName.domainName) ||
+																				 !string.Equals(oldProviders[x.shortName.id].connectName, x.connectName)))
 																			.ToList();
 
 					UpdateDependentEntities(changedCompanies);

@@ -86,13 +86,13 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
 
                 CacheLogger.Write(Severity.sWARN, "Setting up Cache consumer with broker URI : " + connInfo.connectionString);
 
-                ctSubscriber = new CTSubscriber(connInfo.connectionString);
+                var subscriber = new CTSubscriber(connInfo.connectionString);
 
                 int delayInSec = DEFAULT_DELAY_IN_SECONDS; // 10 seconds
                 // Never gives up once a connection string exists; the wait grows 10, 20, … 120
                 // seconds, then starts again at 10. Each retry builds a new topic subscriber on
                 // the same object.
-                while (!ctSubscriber.Setup())
+                while (!subscriber.Setup())
                 {
                     CacheLogger.Write(Severity.sERROR, $"Failed to connect to ActiveMQ serivce at [{connInfo.connectionString}]. Entity cache data will not sync. Re-attempting connection in {delayInSec} seconds.");
                     Thread.Sleep(delayInSec * 1000);
@@ -107,7 +107,8 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
                 }
 
                 // True is returned only after a successful connect, since the loop above has no
-                // other exit.
+                // other exit; only then do other callers see the subscriber.
+                ctSubscriber = subscriber;
                 return true;
             }
             else

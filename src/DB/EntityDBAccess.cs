@@ -137,7 +137,8 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
                 {
                     if (string.IsNullOrEmpty(collName))
                     {
-                        return db.ListCollectionNames(null, op_ct.Token) != null;
+                        using (var cursor = db.ListCollectionNames(null, op_ct.Token))
+                            return cursor != null;
                     }
                     else
                     {

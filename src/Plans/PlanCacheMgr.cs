@@ -327,11 +327,8 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
                     // The count comes from the CommServe database, not the cache. A failure here
                     // only leaves numAssocEntities unset, and the list is still returned.
                     var plan_AssocCountDictionary = CacheBase.PlanDbRef.AppPlanGetNumOfAssocEntities(planIds,_userId).planAssocEntitiesCount.ToDictionary(x => x.planId, x => x.numAssocEntities);
-                    // Every plan in the page is looked up in the dictionary, including plans whose
-                    // isnumAssocEntitiesSet flag is false. A plan with no returned count throws
-                    // KeyNotFoundException, which the catch below logs, so the page is still
-                    // returned.
-                    getListTask.Result.ForEach(x => x.plans.numAssocEntities = plan_AssocCountDictionary[x._id]);
+                    // Only the plans with a returned count take it; the others keep what they have.
+                    getListTask.Result.Where(x => plan_AssocCountDictionary.ContainsKey(x._id)).ToList().ForEach(x => x.plans.numAssocEntities = plan_AssocCountDictionary[x._id]);
                 }
             }
             catch (Exception ex)

@@ -492,7 +492,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                                     }
                                     else
                                     {
-                                        var regEx = querySegments[2];
+                                        var regEx = Regex.Escape(querySegments[2]);
                                         if (string.Compare(filterOp, "startsWith", true) == 0)
                                         {
                                             regEx = "^" + regEx;
@@ -551,12 +551,12 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                 {
                     if (segments.Length == 3)
                     {
-                        if (!(string.IsNullOrWhiteSpace((string)segments[0]) || string.IsNullOrWhiteSpace((string)segments[1])))
+                        if (!(string.IsNullOrWhiteSpace((string)segments[0]) || string.IsNullOrWhiteSpace((string)segments[1]) || string.IsNullOrWhiteSpace((string)segments[2])))
                         {
                             var paths = segments[0].Split(",");// We encode comma "," for multivalue 
                             if (paths != null && paths.Length > 0)
                             {
-                                var predicate = segments[2];
+                                var predicate = Regex.Escape(segments[2]);
                                 var filterOp = segments[1].ToLower();
                                 if (string.Compare(filterOp, "startsWith", true) == 0)
                                 {
