@@ -68,7 +68,7 @@ namespace GALLANIX.Util.CommcellEntityCache
         /// <summary>
         /// static access to company database
         /// </summary>
-        protected static ICVCompanyDbContext companyDbRef { get; set; }
+        protected static ICVCompanyDbContext CompanyDbRef { get; set; }
 
         /// <summary>
         /// Resolves each missing shared service from the handler's service lookup. This constructor
@@ -126,9 +126,9 @@ namespace GALLANIX.Util.CommcellEntityCache
                     AppCacheRef = GetService<IApplicationCacheService>();
                 }
 
-                if (companyDbRef == null)
+                if (CompanyDbRef == null)
                 {
-                    companyDbRef = GetService<ICVCompanyDbContext>();
+                    CompanyDbRef = GetService<ICVCompanyDbContext>();
                 }
             }
         }
@@ -197,9 +197,9 @@ namespace GALLANIX.Util.CommcellEntityCache
                     PlanDbRef = planDbRef;
                 }
 
-                if(companyDbRef == null)
+                if(CompanyDbRef == null)
                 {
-                    companyDbRef = companyRef;
+                    CompanyDbRef = companyRef;
                 }
             }
         }

@@ -96,9 +96,9 @@ namespace GALLANIX.Util.CommcellEntityCache
 
         /// <summary>
         /// Carries a change of the given entities into the caches that hold copies of them.
-        /// newEntities, when given, are the cached copies from before the change.
+        /// previousEntities, when given, are the cached copies from before the change.
         /// </summary>
-        internal virtual void UpdateDependantEntities(List<TEntity> entities, List<TEntity> newEntities, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
+        internal virtual void UpdateDependantEntities(List<TEntity> entities, List<TEntity> previousEntities, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
             CacheLogger.Write(Severity.Debug, $"No dependant caches to update for {cacheName}");
         }

@@ -103,8 +103,8 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{epicClientCacheDelRes.DeletedCount}]" +
 																	$" epic servers associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.EpicClient.CollectionNamespace.CollectionName} cache");
-					DeleteResult arschiveServerCacheDelRes = cacheDbAccess.ArchiveServer.DeleteMany(serverClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{arschiveServerCacheDelRes.DeletedCount}]" +
+					DeleteResult archiveServerCacheDelRes = cacheDbAccess.ArchiveServer.DeleteMany(serverClearCacheFilter);
+					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{archiveServerCacheDelRes.DeletedCount}]" +
                                                     		$" archive servers associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.ArchiveServer.CollectionNamespace.CollectionName} cache");
 				}));
@@ -304,11 +304,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 								cacheDbAccess.K8Cluster
 							};
 							var hypervisorDependantCacheUpdate = Builders<CacheModel.VirtualServer>.Update.Set(x => x.VSPseudoClientsList.client.entityInfo.companyName, inputCompany.connectName);
-							var hypervisoDependentCacheFilter = Builders<CacheModel.VirtualServer>.Filter.Eq(x => x.VSPseudoClientsList.client.entityInfo.companyId, (int)inputCompany.shortName.id);
+							var hypervisorDependentCacheFilter = Builders<CacheModel.VirtualServer>.Filter.Eq(x => x.VSPseudoClientsList.client.entityInfo.companyId, (int)inputCompany.shortName.id);
 						
 							hypervisorCollectionList.ForEach(_hypervisorColl => 
 							{
-								UpdateResult hypervisorCacheUpdateRes = _hypervisorColl.UpdateMany(hypervisoDependentCacheFilter, hypervisorDependantCacheUpdate);
+								UpdateResult hypervisorCacheUpdateRes = _hypervisorColl.UpdateMany(hypervisorDependentCacheFilter, hypervisorDependantCacheUpdate);
 								CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{hypervisorCacheUpdateRes.ModifiedCount}]" +
 													$" out of [{hypervisorCacheUpdateRes.MatchedCount}] matching records in [{_hypervisorColl.CollectionNamespace.CollectionName}]" +
 													$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");

@@ -123,7 +123,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
 
                     if (entityChangeTrackingEvent != null)
                     {
-                        ProcessMessageRecieved(entityChangeTrackingEvent);
+                        ProcessMessageReceived(entityChangeTrackingEvent);
                     }
                     else
                     {
@@ -149,7 +149,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
         /// and goes further to redirect it to the right internal entity cache for processing <see cref="CTConsumer"/>
         /// </summary>
         /// <param name="ctMessage">A entity change tracking message of type <see cref="ApiMsg.EntityChangeTrackingEvent"/></param>
-        private void ProcessMessageRecieved(ApiMsg.EntityChangeTrackingEvent ctMessage)
+        private void ProcessMessageReceived(ApiMsg.EntityChangeTrackingEvent ctMessage)
         {
             Stopwatch sw = new Stopwatch();
             sw.Start();

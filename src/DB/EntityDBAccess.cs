@@ -42,11 +42,11 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
             }
             else
             {
-                uint _mongoClientId = 0;
-                AppMgrCppSharp.CVClientCppSharp.GetLocalClientId(ref _mongoClientId);
-                if (_mongoClientId > 0)
+                uint localClientId = 0;
+                AppMgrCppSharp.CVClientCppSharp.GetLocalClientId(ref localClientId);
+                if (localClientId > 0)
                 {
-                    mongoClientId = (int)_mongoClientId;
+                    mongoClientId = (int)localClientId;
                 }
             }
         }
@@ -133,16 +133,16 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
                 // The 5000 ms token bounds how long the listing can wait on an unreachable server.
                 // A timeout surfaces as OperationCanceledException and is reported with the same
                 // error code as a connection failure.
-                using (CancellationTokenSource op_ct = new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)))
+                using (CancellationTokenSource timeoutCts = new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)))
                 {
                     if (string.IsNullOrEmpty(collName))
                     {
-                        using (var cursor = db.ListCollectionNames(null, op_ct.Token))
+                        using (var cursor = db.ListCollectionNames(null, timeoutCts.Token))
                             return cursor != null;
                     }
                     else
                     {
-                        List<String> collectionNames = db.ListCollectionNames(null, op_ct.Token) != null ? db.ListCollectionNames((ListCollectionNamesOptions)null).ToList() : new List<String>();
+                        List<String> collectionNames = db.ListCollectionNames(null, timeoutCts.Token) != null ? db.ListCollectionNames((ListCollectionNamesOptions)null).ToList() : new List<String>();
 
                         if (collectionNames?.Count > 0)
                             return collectionNames.Contains(collName);
@@ -200,11 +200,11 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
             int mongoDBConnectionErrCode = 0;
             try
             {
-                using (CancellationTokenSource op_ct = new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)))
+                using (CancellationTokenSource timeoutCts = new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)))
                 {
                     // There is no null check on db, so calling this before a successful Setup
                     // throws inside the try and is recorded as the unknown error code.
-                    db.ListCollectionNames(null, op_ct.Token);
+                    db.ListCollectionNames(null, timeoutCts.Token);
                 }
             }
             catch (MongoDB.Driver.MongoAuthenticationException authex)

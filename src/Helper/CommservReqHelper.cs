@@ -444,7 +444,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
         /// included, DR libraries included, full properties, and no paging. The id list is passed
         /// straight through, so null or empty is handed to the plan query unchanged.
         /// </summary>
-        internal GetPlanSummaryResp getPlansListFromCommserver(CacheType cacheType, int userId, List<int> planIds = null)
+        internal GetPlanSummaryResp GetPlansListFromCommserver(CacheType cacheType, int userId, List<int> planIds = null)
         {
             if (userId <= 0)
             {
@@ -561,7 +561,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
             {
                 CacheLogger.Write(Severity.DEBUG, string.Format("Sending request to fetch all {0} for user [{1}] from CommServ DB", cacheType.ToString(), _userId));
             }            
-            return companyDbRef.GetCompanyList(_userId, 0, companyEntityReq);
+            return CompanyDbRef.GetCompanyList(_userId, 0, companyEntityReq);
         }
 
         /// <summary>

@@ -47,10 +47,10 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
         }
 
         /// <summary>
-        /// entityList holds the fresh plans whose names go into the dependent caches. newEntityList,
+        /// entityList holds the fresh plans whose names go into the dependent caches. previousEntityList,
         /// when given, holds the cached copies from before the change, used to find the renamed ones.
         /// </summary>
-        internal override void UpdateDependantEntities(List<ApiMsg.PlanSummary> entityList, List<ApiMsg.PlanSummary> newEntityList, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
+        internal override void UpdateDependantEntities(List<ApiMsg.PlanSummary> entityList, List<ApiMsg.PlanSummary> previousEntityList, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
             // Payload-based change events are ignored for plans. Only full entity lists drive
             // renames here.
@@ -61,13 +61,13 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
             }
 
             List<ApiMsg.PlanSummary> planSummaryList;
-            if (newEntityList != null)
+            if (previousEntityList != null)
             {
-                Dictionary<int, string> planID2NameDict = newEntityList.ToDictionary(x => x.plan.planId, x => x.plan.planName);
+                Dictionary<int, string> planID2NameDict = previousEntityList.ToDictionary(x => x.plan.planId, x => x.plan.planName);
 
-                // Only plans whose fresh name differs from the name in newEntityList go on, so a
+                // Only plans whose fresh name differs from the name in previousEntityList go on, so a
                 // summary-only change does not touch dependant caches. The indexer throws
-                // KeyNotFoundException if an entity in entityList has no planId in newEntityList.
+                // KeyNotFoundException if an entity in entityList has no planId in previousEntityList.
                 // Example: fresh {7:"Gold", 9:"Bronze"} and cached {7:"Gold", 9:"Silver"} leave only
                 // plan 9, and it carries the new name "Bronze".
                 planSummaryList = entityList?.Where(s => planID2NameDict[s.plan.planId] != s.plan.planName)?.ToList();
@@ -326,9 +326,9 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
                 {
                     // The count comes from the CommServe database, not the cache. A failure here
                     // only leaves numAssocEntities unset, and the list is still returned.
-                    var plan_AssocCountDictionary = CacheBase.PlanDbRef.AppPlanGetNumOfAssocEntities(planIds,_userId).planAssocEntitiesCount.ToDictionary(x => x.planId, x => x.numAssocEntities);
+                    var planAssocCountDict = CacheBase.PlanDbRef.AppPlanGetNumOfAssocEntities(planIds,_userId).planAssocEntitiesCount.ToDictionary(x => x.planId, x => x.numAssocEntities);
                     // Only the plans with a returned count take it; the others keep what they have.
-                    getListTask.Result.Where(x => plan_AssocCountDictionary.ContainsKey(x._id)).ToList().ForEach(x => x.plans.numAssocEntities = plan_AssocCountDictionary[x._id]);
+                    getListTask.Result.Where(x => planAssocCountDict.ContainsKey(x._id)).ToList().ForEach(x => x.plans.numAssocEntities = planAssocCountDict[x._id]);
                 }
             }
             catch (Exception ex)
@@ -344,7 +344,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
 
         internal override CSMessageBase GetResponseFromCSDB(CacheType cacheType, int _userId, List<int> _entityIds = null)
         {
-            return Helper.CommservReqHelper.Instance.getPlansListFromCommserver(primaryCacheType, _userId, _entityIds);
+            return Helper.CommservReqHelper.Instance.GetPlansListFromCommserver(primaryCacheType, _userId, _entityIds);
         }
         internal override List<ApiMsg.PlanSummary> GetEntityListFromResponse(CSMessageBase response)
         {

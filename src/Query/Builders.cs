@@ -122,7 +122,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                 fieldMap = null;
             }
 
-            QueryDefinition<T> _def = new QueryDefinition<T>();
+            QueryDefinition<T> queryDef = new QueryDefinition<T>();
 
             var sortDefList = new List<SortDefinition<T>>();
 
@@ -130,11 +130,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
             {
                 if (req.offset > 0)
                 {
-                    _def.offset= req.offset;
+                    queryDef.offset= req.offset;
                 }
                 if (req.limit > 0)
                 {
-                    _def.limit = req.limit;
+                    queryDef.limit = req.limit;
                 }
                 if (req.rowFilter != null && req.rowFilter.attrFilter!=null && req.rowFilter.attrFilter.Count>0)
                 {
@@ -205,10 +205,10 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                     //build filter
                     if(!string.IsNullOrEmpty(req.rowFilter.opType) && string.Compare(req.rowFilter.opType,"or",true) == 0)
                     {
-                        _def.filter = Builders<T>.Filter.Or(andDefList.ToArray());
+                        queryDef.filter = Builders<T>.Filter.Or(andDefList.ToArray());
                     }else
                     {
-                        _def.filter = Builders<T>.Filter.And(andDefList.ToArray());
+                        queryDef.filter = Builders<T>.Filter.And(andDefList.ToArray());
                     }
 
                 }
@@ -230,12 +230,12 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                     //OR all the attributes
                     FilterDefinition<T> orDef = Builders<T>.Filter.Or(orDefList.ToArray());
                     //And with other filters
-                    if(_def.filter!=null)
+                    if(queryDef.filter!=null)
                     {
-                        _def.filter = Builders<T>.Filter.And(new FilterDefinition<T>[] {_def.filter, orDef});
+                        queryDef.filter = Builders<T>.Filter.And(new FilterDefinition<T>[] {queryDef.filter, orDef});
                     }else
                     {
-                        _def.filter = orDef;
+                        queryDef.filter = orDef;
                     }
                 }
 
@@ -265,22 +265,22 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                     }
                     if(colDefList!=null && colDefList.Count>0)
                     {
-                        _def.projectDef = Builders<T>.Projection.Combine(colDefList);
+                        queryDef.projectDef = Builders<T>.Projection.Combine(colDefList);
                     }
                 }
 
             }
             if (sortDefList != null && sortDefList.Count > 0)
             {
-                _def.sortDef = Builders<T>.Sort.Combine(sortDefList);
+                queryDef.sortDef = Builders<T>.Sort.Combine(sortDefList);
             }
-            if(_def.projectDef == null)
+            if(queryDef.projectDef == null)
             {
-                 _def.projectDef = Builders<T>.Projection.Include(fieldMap.GetPrimaryProjection());
+                 queryDef.projectDef = Builders<T>.Projection.Include(fieldMap.GetPrimaryProjection());
 
             }
 
-            return _def;
+            return queryDef;
         }
     
     }
@@ -334,61 +334,53 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
         }
         public QueryParser(Dictionary<string, object> args)
         {
-            object obj;
+            object value;
 
-            args.TryGetValue("fq", out obj);
-            if (obj != null)
+            args.TryGetValue("fq", out value);
+            if (value != null)
             {
-                filterQParam = (Microsoft.Extensions.Primitives.StringValues)obj;
-                obj = null;
+                filterQParam = (Microsoft.Extensions.Primitives.StringValues)value;
             }
 
-            args.TryGetValue("fl", out obj);
-            if (obj != null)
+            args.TryGetValue("fl", out value);
+            if (value != null)
             {
-                fieldListParam = (string)obj;
-                obj = null;
+                fieldListParam = (string)value;
             }
 
-            args.TryGetValue("sort", out obj);
-            if (obj != null)
+            args.TryGetValue("sort", out value);
+            if (value != null)
             {
-                sortParam = (string)obj;
-                obj = null;
+                sortParam = (string)value;
             }
-            args.TryGetValue("start", out obj);
-            if (obj != null)
+            args.TryGetValue("start", out value);
+            if (value != null)
             {
-                startParam = (string)obj;
-                obj = null;
+                startParam = (string)value;
             }
 
-            args.TryGetValue("limit", out obj);
-            if (obj != null)
+            args.TryGetValue("limit", out value);
+            if (value != null)
             {
-                limitParam = (string)obj;
-                obj = null;
+                limitParam = (string)value;
             }
 
-            args.TryGetValue("search", out obj);
-            if (obj != null)
+            args.TryGetValue("search", out value);
+            if (value != null)
             {
-                searchParam = (string)obj;
-                obj = null;
+                searchParam = (string)value;
             }
 
-            args.TryGetValue("fqType", out obj);
-            if (obj != null)
+            args.TryGetValue("fqType", out value);
+            if (value != null)
             {
-                fqOpType = (string)obj;
-                obj = null;
+                fqOpType = (string)value;
             }
 
-            args.TryGetValue("hardRefresh", out obj);
-            if (obj != null)
+            args.TryGetValue("hardRefresh", out value);
+            if (value != null)
             {
-                hardRefreshParam = (string)obj;
-                obj = null;
+                hardRefreshParam = (string)value;
             }
         }
 
@@ -520,14 +512,14 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
 
                                     if (querySegments[0].StartsWith('!'))
                                     {
-                                        var val = querySegments[0].Substring(1);
+                                        var fieldPath = querySegments[0].Substring(1);
                                         var filterOp = FilterOperator.NEQ;
                                         var filterVal = new List<string>();
                                         filterVal.Add("null");
 
                                         var attrRowFilter = new CommcellEntityAttributeFilter()
                                         {
-                                            attrPath = val,
+                                            attrPath = fieldPath,
                                             filterOp = filterOp,
                                             filterValue = filterVal
                                         };

@@ -57,13 +57,13 @@ namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
             if (primaryEntityIds?.Count > 0)
             {
                 //UnSet stale associations in Server Cache
-                var _filterExpression = Builders<Model.Server>.Update.PullFilter(
+                var pullGroupsUpdate = Builders<Model.Server>.Update.PullFilter(
                     s => s.clientProperties.clientGroups,
                     cg => primaryEntityIds.Contains(cg.clientGroupId));
                 // Filter "s => true" runs the pull against every cached server, not only servers
                 // still linked, so stale links to these groups are cleared before current
                 // membership is written back.
-                var updateResult = cacheDbAccess.Server.UpdateManyAsync(s => true, _filterExpression);
+                var updateResult = cacheDbAccess.Server.UpdateManyAsync(s => true, pullGroupsUpdate);
                 // Reading Result blocks until the update finishes, so the pull is complete before
                 // the loop below writes fresh associations.
                 CacheBase.CacheLogger.Write(Severity.Verbose, $"Succesfully unset {cacheName} associations for [{updateResult.Result.ModifiedCount}] Servers"
@@ -72,13 +72,13 @@ namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
                 //Check whether the cache of other affected entities should be refreshed
                 // Here Server depend on Server Group.
                 // Get Clients and their Server Group details & update in Cache.
-                foreach (int _primaryEntityId in primaryEntityIds)
+                foreach (int groupId in primaryEntityIds)
                 {
                     // One CommServe request is made per group id, so the number of round trips
                     // grows with the size of the list.
-                    var response = CommservReqHelper.Instance.GetClientsForCGFromCommserver(CacheType.SERVERGROUP, userId, _primaryEntityId);
+                    var response = CommservReqHelper.Instance.GetClientsForCGFromCommserver(CacheType.SERVERGROUP, userId, groupId);
                     ServerCacheMgr.Instance.AddEntitiesToCache_Wrapper(response);
-                    CacheBase.CacheLogger.Write(Severity.Debug, $"Succesfully updated dependant Server Cache for {cacheName} [{_primaryEntityId}]"
+                    CacheBase.CacheLogger.Write(Severity.Debug, $"Succesfully updated dependant Server Cache for {cacheName} [{groupId}]"
                         , "UpdateCGAssocForDependantCache", 75);
                 }
                 CacheBase.CacheLogger.Write(Severity.Trace, $"Succesfully updated dependant caches for [{primaryEntityIds.Count}] {cacheName}"
@@ -94,25 +94,25 @@ namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
         /// <summary>
         /// Private method to update server group name in Server cache
         /// </summary>
-        /// <param name="primaryEntityIds"></param>
-        private void UpdateDependantEntriesCGName(List<CvEntitiesMsg.GenericEntity> primaryEntityIds)
+        /// <param name="renamedGroups"></param>
+        private void UpdateDependantEntriesCGName(List<CvEntitiesMsg.GenericEntity> renamedGroups)
         {
-            foreach (var serverGroup in primaryEntityIds)
+            foreach (var serverGroup in renamedGroups)
             {
                 //Update Server Group in Server Cache
-                var _filterExpression = Builders<Model.Server>.Filter.ElemMatch(s => s.clientProperties.clientGroups, cg => cg.clientGroupId == serverGroup.clientGroupId);
+                var serverFilter = Builders<Model.Server>.Filter.ElemMatch(s => s.clientProperties.clientGroups, cg => cg.clientGroupId == serverGroup.clientGroupId);
                 // FirstMatchingElement maps to MongoDB's positional operator, which renames only the array
                 // element matched by the ElemMatch filter above in each server.
-                var _updateExpression = Builders<Model.Server>.Update.Set(s => s.clientProperties.clientGroups.FirstMatchingElement().clientGroupName, serverGroup.clientGroupName);
+                var renameUpdate = Builders<Model.Server>.Update.Set(s => s.clientProperties.clientGroups.FirstMatchingElement().clientGroupName, serverGroup.clientGroupName);
 
                 // Only the Server collection is renamed here, while the delete path below also
                 // clears links in the file-server, archive-server and Epic-client collections.
-                var updateResult = cacheDbAccess.Server.UpdateManyAsync(_filterExpression, _updateExpression);
+                var updateResult = cacheDbAccess.Server.UpdateManyAsync(serverFilter, renameUpdate);
 
                 CacheBase.CacheLogger.Write(Severity.Verbose, $"Succesfully updated {cacheName} name [{serverGroup.clientGroupName}] in [{updateResult.Result.ModifiedCount}] Servers."
                     , "UpdateDependantEntriesCGName", 98);
             }
-            CacheBase.CacheLogger.Write(Severity.Trace, $"Succesfully updated [{primaryEntityIds.Count}] {cacheName} names in dependant caches."
+            CacheBase.CacheLogger.Write(Severity.Trace, $"Succesfully updated [{renamedGroups.Count}] {cacheName} names in dependant caches."
                 , "UpdateDependantEntriesCGName", 101);
         }
 
@@ -127,17 +127,17 @@ namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
             List<int> primaryEntityIds = entities.Select(d => d.entityId).Distinct().ToList();
 
             // Unset in Server Table
-            var _filterExpression = Builders<Model.Server>.Update.PullFilter(
+            var pullGroupsUpdate = Builders<Model.Server>.Update.PullFilter(
                     s => s.clientProperties.clientGroups,
                     cg => primaryEntityIds.Contains(cg.clientGroupId));
             // All four updates are sent before any Result is read, so they run at the same time;
             // the log line then waits on each of them.
-            var result1 = cacheDbAccess.Server.UpdateManyAsync(s => true, _filterExpression);
-            var result2 = cacheDbAccess.FSServer.UpdateManyAsync(s => true, _filterExpression);
-            var result3 = cacheDbAccess.ArchiveServer.UpdateManyAsync(s => true, _filterExpression);
-            var result4 = cacheDbAccess.EpicClient.UpdateManyAsync(s => true, _filterExpression);
-            CacheBase.CacheLogger.Write(Severity.Trace, $"Successfully removed {cacheName} associations for [{result1.Result.ModifiedCount}] Servers, [{result2.Result.ModifiedCount}] File Servers, " +
-                $"[{result3.Result.ModifiedCount}] Archive Servers, [{result4.Result.ModifiedCount}] Epic Clients", "DeleteDependantEntities", 115);
+            var serverUpdate = cacheDbAccess.Server.UpdateManyAsync(s => true, pullGroupsUpdate);
+            var fsServerUpdate = cacheDbAccess.FSServer.UpdateManyAsync(s => true, pullGroupsUpdate);
+            var archiveServerUpdate = cacheDbAccess.ArchiveServer.UpdateManyAsync(s => true, pullGroupsUpdate);
+            var epicClientUpdate = cacheDbAccess.EpicClient.UpdateManyAsync(s => true, pullGroupsUpdate);
+            CacheBase.CacheLogger.Write(Severity.Trace, $"Successfully removed {cacheName} associations for [{serverUpdate.Result.ModifiedCount}] Servers, [{fsServerUpdate.Result.ModifiedCount}] File Servers, " +
+                $"[{archiveServerUpdate.Result.ModifiedCount}] Archive Servers, [{epicClientUpdate.Result.ModifiedCount}] Epic Clients", "DeleteDependantEntities", 115);
         }
 
         /// <summary>
@@ -347,8 +347,8 @@ namespace GALLANIX.Util.CommcellEntityCache.ServerGroups
             if (!userEntityMap.canViewAll)
             {
                 // Visible Server Group Ids
-                var visibleUserGrpIds = userEntityMap.visibleEntities.Where(x => x._type_ == this.primaryEntityType).Select(x => x.clientGroupId).ToList();
-                baseFilter = Builders<Model.ServerGroup>.Filter.Where(x => visibleUserGrpIds.Contains(x.groups.clientGroup.clientGroupId));
+                var visibleServerGroupIds = userEntityMap.visibleEntities.Where(x => x._type_ == this.primaryEntityType).Select(x => x.clientGroupId).ToList();
+                baseFilter = Builders<Model.ServerGroup>.Filter.Where(x => visibleServerGroupIds.Contains(x.groups.clientGroup.clientGroupId));
             }
         }
 

@@ -119,9 +119,9 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
         /// To do operation on Dependant database entities in case of override or no override to the entities
         /// </summary>
         /// <param name="entities">Entity list to update Dependant database(ex: K8_App, VM)</param>
-        /// <param name="newEntities">List to verify existing Dependant database(ex: K8_App, VM) to do operation based on that(Can be null for certain cases which do not need this logic)</param>
+        /// <param name="previousEntities">List to verify existing Dependant database(ex: K8_App, VM) to do operation based on that(Can be null for certain cases which do not need this logic)</param>
         /// <param name="payload">Customized payload to do Dependant collection operations if needed(Can be null for certain cases which do not need this logic)</param>
-        internal override void UpdateDependantEntities(List<AppMsg.SubClientInfo> entities, List<AppMsg.SubClientInfo> newEntities = null, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
+        internal override void UpdateDependantEntities(List<AppMsg.SubClientInfo> entities, List<AppMsg.SubClientInfo> previousEntities = null, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
             //depended on primaryCacheType
             IMongoCollection<VM> dependentCacheDBCollection;
@@ -133,12 +133,12 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
                 CacheLogger.Write(Severity.Info, "Custom payload is not processed for updating Dependant Entities of " + cacheName + ". UpdateDependantEntities operation will be skipped.");
                 return;
             }
-            if (newEntities != null)
+            if (previousEntities != null)
             {
-                // ToDictionary throws on a duplicate subclient ID in newEntities, and the lookups
+                // ToDictionary throws on a duplicate subclient ID in previousEntities, and the lookups
                 // below throw if an entity in the entities list has no match there.
-                Dictionary<int, string> ID2SubclientName = newEntities.ToDictionary(x => x.subClientEntity.subclientId, x => x.subClientEntity.subclientName);
-                Dictionary<int, int> ID2PlanID = newEntities.ToDictionary(x => x.subClientEntity.subclientId, x => x.planEntity.planId);
+                Dictionary<int, string> ID2SubclientName = previousEntities.ToDictionary(x => x.subClientEntity.subclientId, x => x.subClientEntity.subclientName);
+                Dictionary<int, int> ID2PlanID = previousEntities.ToDictionary(x => x.subClientEntity.subclientId, x => x.planEntity.planId);
                 // Only groups whose name or plan ID differs between the two lists are kept. For
                 // example, group 7 renamed from "A" to "B" with plan 3 unchanged is kept; an
                 // unchanged group is dropped.
@@ -199,7 +199,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
             }
             else
             {
-                // This is also logged when newEntities showed no name or plan change at all.
+                // This is also logged when previousEntities showed no name or plan change at all.
                 CacheLogger.Write(Severity.Error, "No entities provided to update dependant cache(s) for [" + cacheName + "]");
             }
         }

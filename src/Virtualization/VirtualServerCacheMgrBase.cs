@@ -66,10 +66,10 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
         }
 
         /// <summary>
-        /// Renames only: when newEntities is given, only clients whose display name changed are
+        /// Renames only: when previousEntities is given, only clients whose display name changed are
         /// propagated. A payload makes this a no-op.
         /// </summary>
-        internal override void UpdateDependantEntities(List<AppMsg.VSPseudoClientInfo> entities, List<AppMsg.VSPseudoClientInfo> newEntities, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
+        internal override void UpdateDependantEntities(List<AppMsg.VSPseudoClientInfo> entities, List<AppMsg.VSPseudoClientInfo> previousEntities, ApiMsg.EntityChangeTrackingEventPayLoad payload = null)
         {
             IMongoCollection<VMGroup> dependentVMGroupCache;
             CacheType depVMGrpCacheType;
@@ -83,11 +83,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Virtualization
             }
 
             List<CvEntitiesMsg.ClientEntity> primaryEntities;
-            if (newEntities != null)
+            if (previousEntities != null)
             {
-                // ToDictionary throws on duplicate client ids in newEntities, and the lookup below
-                // throws if an entity in entities has no match in newEntities.
-                Dictionary<int, string> ID2DisplayNameDict = newEntities.ToDictionary(x => x.client.clientId, x => x.client.displayName);
+                // ToDictionary throws on duplicate client ids in previousEntities, and the lookup below
+                // throws if an entity in entities has no match in previousEntities.
+                Dictionary<int, string> ID2DisplayNameDict = previousEntities.ToDictionary(x => x.client.clientId, x => x.client.displayName);
 
                 primaryEntities = entities?.Select(h => h.client).Where(x => ID2DisplayNameDict[x.clientId] != x.displayName).ToList();
             }
