@@ -514,7 +514,6 @@ namespace GALLANIX.Util.CommcellEntityCache
             Stopwatch st = new Stopwatch();
             st.Start();
 
-            string retMsg = String.Empty;
             bool isSuccess = false;
 
             // An empty or null entity list produces no event and is logged as a no-op.
@@ -553,7 +552,7 @@ namespace GALLANIX.Util.CommcellEntityCache
             st.Stop();            
             CacheLogger.Write(Severity.Warning, $"Cache Query Processed. userId : [{userId}]; operation : [{Enum.GetName(typeof(OperationType), opType)}]; status : [{isSuccess}] ; Time Elapsed : {st.ElapsedMilliseconds} ms");
 
-            return retMsg;
+            return string.Empty;
         }
 
         /// <summary>

@@ -87,12 +87,10 @@ namespace GALLANIX.Util.CommcellEntityCache
         {
             if (!String.IsNullOrEmpty(field))
             {
-                string transformedField = string.Empty;
-             
                 // The lookup uses GetType() rather than a static per-class key, so a further
                 // subclass of a concrete map would need its own entry and would not inherit its
                 // parent's.
-                if (fieldAttributeMap.TryGetValue(this.GetType(), out var mapOfFields) && mapOfFields.TryGetValue(field, out transformedField))
+                if (fieldAttributeMap.TryGetValue(this.GetType(), out var mapOfFields) && mapOfFields.TryGetValue(field, out string transformedField))
                 {
                     return transformedField;
                 }
@@ -110,8 +108,7 @@ namespace GALLANIX.Util.CommcellEntityCache
                 return string.Empty;
                 }
 
-                string attribute = string.Empty;
-                if (payloadAttributeMap.TryGetValue(this.GetType(), out var mapOfPayloads) && mapOfPayloads.TryGetValue(pType, out attribute))
+                if (payloadAttributeMap.TryGetValue(this.GetType(), out var mapOfPayloads) && mapOfPayloads.TryGetValue(pType, out string attribute))
                 {
                 // The stored path is run through the field map once more. A path is only changed
                 // if it also appears as a field key. For example, on VirtualServerFieldMap the

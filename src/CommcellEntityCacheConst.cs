@@ -24,16 +24,6 @@ namespace GALLANIX.Util.CommcellEntityCache
     }
 
     /// <summary>
-    /// Log levels by their syslog names, each the web server severity of that level.
-    /// </summary>
-    public enum SeverityLevel
-    {
-        Informational = Severity.Information,
-        Debug = Severity.Debug,
-        Debug1 = Severity.Trace
-    }
-
-    /// <summary>
     /// Ids of the central server's entity and attribute kinds that the cache reads its settings by.
     /// </summary>
     public static class DataAccess

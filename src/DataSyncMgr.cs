@@ -70,7 +70,7 @@ namespace GALLANIX.Util.CommcellEntityCache
                     {
                         // Touching Instance forces the request processor singleton to be created
                         // before any cache is filled.
-                        var _ = CacheReqProcessor.Instance.ToString();
+                        _ = CacheReqProcessor.Instance;
                         // Only the host whose MongoDB ended up in use does the refresh and starts
                         // the consumer; every other host skips the loop and returns.
                         if (localClientId == finalMongoClientId)
@@ -93,7 +93,7 @@ namespace GALLANIX.Util.CommcellEntityCache
                                         EntityDBAccess.CheckMongoDBConnectionHealth();
                                     }
                                     CacheLogger.Write(Severity.Info,
-                                        $"Commcell Entity cache to be refreshed in [{4}] hours. Sleeping...");
+                                        "Commcell Entity cache to be refreshed in [4] hours. Sleeping...");
 
                                     //Sleep for 4 hours, or until the service stops
                                     await Task.Delay(4 * 60 * 60 * 1000, stoppingToken);

@@ -13,7 +13,7 @@ using EVGuiMsg;
 using CacheModel = GALLANIX.Util.CommcellEntityCache.Model;
 using GALLANIX.Util.CommcellEntityCache.Helper;
 using GALLANIX.Util.CommcellEntityCache.Security;
-using model = GALLANIX.WebServer;
+using GALLANIX.WebServer.Services;
 using GALLANIX.Util.CommcellEntityCache.Model;
 
 namespace GALLANIX.Util.CommcellEntityCache.Company
@@ -91,20 +91,20 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																	primaryEntityIds.Contains(x.clientProperties.client.clientEntity.entityInfo.companyId));
 
 					DeleteResult serverCacheDelRes = cacheDbAccess.Server.DeleteMany(serverClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{serverCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{serverCacheDelRes.DeletedCount}]" +
                                                     		$" servers associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.Server.CollectionNamespace.CollectionName} cache");
 				
 					DeleteResult fsServerCacheDelRes = cacheDbAccess.FSServer.DeleteMany(serverClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{fsServerCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{fsServerCacheDelRes.DeletedCount}]" +
 																	$" file servers associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.FSServer.CollectionNamespace.CollectionName} cache");
 					DeleteResult epicClientCacheDelRes = cacheDbAccess.EpicClient.DeleteMany(serverClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{epicClientCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{epicClientCacheDelRes.DeletedCount}]" +
 																	$" epic servers associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.EpicClient.CollectionNamespace.CollectionName} cache");
 					DeleteResult archiveServerCacheDelRes = cacheDbAccess.ArchiveServer.DeleteMany(serverClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{archiveServerCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{archiveServerCacheDelRes.DeletedCount}]" +
                                                     		$" archive servers associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.ArchiveServer.CollectionNamespace.CollectionName} cache");
 				}));
@@ -115,7 +115,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																	primaryEntityIds.Contains(x.clientsFileSystem.client.entityInfo.companyId));
 
 					DeleteResult deviceCacheDelRes = cacheDbAccess.Device.DeleteMany(deviceClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{deviceCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{deviceCacheDelRes.DeletedCount}]" +
                                                     		$" devices associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.Device.CollectionNamespace.CollectionName} cache");
 				}));
@@ -128,11 +128,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																	primaryEntityIds.Contains(x.subClientProperties.subClientEntity.entityInfo.companyId));
 
 					DeleteResult vmGroupCacheDelRes = cacheDbAccess.VMGroup.DeleteMany(vmGroupClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{vmGroupCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{vmGroupCacheDelRes.DeletedCount}]" +
                                                     		$" VM Groups associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.VMGroup.CollectionNamespace.CollectionName} cache");
 					DeleteResult k8GroupCacheDelRes = cacheDbAccess.K8ApplicationGrp.DeleteMany(vmGroupClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{k8GroupCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{k8GroupCacheDelRes.DeletedCount}]" +
                                                     		$" K8 App Groups associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.K8ApplicationGrp.CollectionNamespace.CollectionName} cache");
 				}));
@@ -144,11 +144,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																	primaryEntityIds.Contains(x.vmStatusInfoList.client.entityInfo.companyId));
 
 					DeleteResult vmCacheDelRes = cacheDbAccess.VM.DeleteMany(vmClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{vmCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{vmCacheDelRes.DeletedCount}]" +
                                                     		$" VMs associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.VM.CollectionNamespace.CollectionName} cache");
 					DeleteResult k8ApplicationCacheDelRes = cacheDbAccess.K8Application.DeleteMany(vmClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{k8ApplicationCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{k8ApplicationCacheDelRes.DeletedCount}]" +
                                                     		$" K8 Apps associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.K8Application.CollectionNamespace.CollectionName} cache");
 				}));
@@ -160,11 +160,11 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																	primaryEntityIds.Contains(x.VSPseudoClientsList.client.entityInfo.companyId));
 
 					DeleteResult hypervisorCacheDelRes = cacheDbAccess.Hypervisor.DeleteMany(hypervisorClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{hypervisorCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{hypervisorCacheDelRes.DeletedCount}]" +
                                                     		$" Hypervisors associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.Hypervisor.CollectionNamespace.CollectionName} cache");
 					DeleteResult k8ClusterCacheDelRes = cacheDbAccess.K8Cluster.DeleteMany(hypervisorClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{k8ClusterCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{k8ClusterCacheDelRes.DeletedCount}]" +
                                                     		$" K8 Cluster associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.K8Cluster.CollectionNamespace.CollectionName} cache");
 				}));
@@ -173,7 +173,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 				{
 					var userClearCacheFilter = Builders<CacheModel.User>.Filter.Where(u => primaryEntityIds.Contains(u.users.userEntity.entityInfo.companyId));
 					DeleteResult userCacheDelRes = cacheDbAccess.User.DeleteMany(userClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{userCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{userCacheDelRes.DeletedCount}]" +
                                                     		$" users associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.User.CollectionNamespace.CollectionName} cache");
 				}));
@@ -182,7 +182,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 				{
 					var userGroupClearCacheFilter = Builders<CacheModel.UserGroup>.Filter.Where(u => primaryEntityIds.Contains(u.userGroups.userGroupEntity.entityInfo.companyId));
 					DeleteResult userGroupCacheDelRes = cacheDbAccess.UserGroup.DeleteMany(userGroupClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{userGroupCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{userGroupCacheDelRes.DeletedCount}]" +
                                                     		$" user groups associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.UserGroup.CollectionNamespace.CollectionName} cache");
 				}));
@@ -193,7 +193,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																	primaryEntityIds.Contains(x.roleProperties.role.entityInfo.companyId));
 
 					DeleteResult roleCacheDelRes = cacheDbAccess.Role.DeleteMany(roleClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{roleCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{roleCacheDelRes.DeletedCount}]" +
                                                     		$" roles associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.Role.CollectionNamespace.CollectionName} cache");
 				}));
@@ -203,7 +203,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 					var serverGrpClearCacheFilter = 	Builders<CacheModel.ServerGroup>.Filter.Where(x => 
 																	primaryEntityIds.Contains(x.groups.clientGroup.entityInfo.companyId));
 					DeleteResult serverGrpCacheDelRes = cacheDbAccess.ServerGroup.DeleteMany(serverGrpClearCacheFilter);
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug1, $"[{serverGrpCacheDelRes.DeletedCount}]" +
+					CacheLogger.Write(Severity.Trace, $"[{serverGrpCacheDelRes.DeletedCount}]" +
                                                     		$" server groups associated to [{primaryEntities.Count}] companies removed from" +
 																	$" {cacheDbAccess.ServerGroup.CollectionNamespace.CollectionName} cache");
 				}));
@@ -212,7 +212,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 				// AggregateException, and in that case the success line below is not written.
 				Task.WaitAll(clearCacheTasks.ToArray());
 
-				CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Informational, $"Successfully deleted all dependant entities for [{primaryEntityIds.Count}] {cacheName}s");
+				CacheLogger.Write(Severity.Information, $"Successfully deleted all dependant entities for [{primaryEntityIds.Count}] {cacheName}s");
 			}
 		}
 
@@ -250,7 +250,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							serverCollectionList.ForEach(_serverColl => 
 							{
 								UpdateResult serverCacheUpdateRes = _serverColl.UpdateMany(serverDependentCacheFilter, serverDependentCacheUpdate);
-								CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{serverCacheUpdateRes.ModifiedCount}]" +
+								CacheLogger.Write(Severity.Debug, $"Updated [{serverCacheUpdateRes.ModifiedCount}]" +
 													$" out of [{serverCacheUpdateRes.MatchedCount}] matching records in [{_serverColl.CollectionNamespace.CollectionName}]" +
 													$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 							});
@@ -270,7 +270,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							vmGroupCollectionList.ForEach(_vmGrpColl => 
 							{
 								UpdateResult vmGrpCacheUpdateRes = _vmGrpColl.UpdateMany(vmGrpDependantCacheFilter, vmGrpDependantCacheUpdate);
-								CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{vmGrpCacheUpdateRes.ModifiedCount}]" +
+								CacheLogger.Write(Severity.Debug, $"Updated [{vmGrpCacheUpdateRes.ModifiedCount}]" +
 													$" out of [{vmGrpCacheUpdateRes.MatchedCount}] matching records in [{_vmGrpColl.CollectionNamespace.CollectionName}]" +
 													$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 							});
@@ -290,7 +290,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							vmCollectionList.ForEach(_vmColl => 
 							{
 								UpdateResult vmCacheUpdateRes = _vmColl.UpdateMany(vmDependantCacheFilter, vmDependantCacheUpdate);
-								CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{vmCacheUpdateRes.ModifiedCount}]" +
+								CacheLogger.Write(Severity.Debug, $"Updated [{vmCacheUpdateRes.ModifiedCount}]" +
 													$" out of [{vmCacheUpdateRes.MatchedCount}] matching records in [{_vmColl.CollectionNamespace.CollectionName}]" +
 													$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 							});
@@ -309,7 +309,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							hypervisorCollectionList.ForEach(_hypervisorColl => 
 							{
 								UpdateResult hypervisorCacheUpdateRes = _hypervisorColl.UpdateMany(hypervisorDependentCacheFilter, hypervisorDependantCacheUpdate);
-								CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{hypervisorCacheUpdateRes.ModifiedCount}]" +
+								CacheLogger.Write(Severity.Debug, $"Updated [{hypervisorCacheUpdateRes.ModifiedCount}]" +
 													$" out of [{hypervisorCacheUpdateRes.MatchedCount}] matching records in [{_hypervisorColl.CollectionNamespace.CollectionName}]" +
 													$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 							});
@@ -320,7 +320,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							var deviceDependentCacheFilter = Builders<CacheModel.Device>.Filter.Eq(x => x.clientsFileSystem.client.entityInfo.companyId, (int)inputCompany.shortName.id);
 
 							UpdateResult deviceCacheUpdateRes = cacheDbAccess.Device.UpdateMany(deviceDependentCacheFilter, deviceDependantCacheUpdate);
-							CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{deviceCacheUpdateRes.ModifiedCount}]" +
+							CacheLogger.Write(Severity.Debug, $"Updated [{deviceCacheUpdateRes.ModifiedCount}]" +
 												$" out of [{deviceCacheUpdateRes.MatchedCount}] matching records in [{cacheDbAccess.Device.CollectionNamespace.CollectionName}]" +
 												$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 						}),
@@ -364,7 +364,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							var roleDependentCacheFilter = Builders<CacheModel.Role>.Filter.Eq(x => x.roleProperties.role.entityInfo.companyId, (int)inputCompany.shortName.id);
 
 							UpdateResult roleCacheUpdateRes = cacheDbAccess.Role.UpdateMany(roleDependentCacheFilter, roleDependantCacheUpdate);
-							CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{roleCacheUpdateRes.ModifiedCount}]" +
+							CacheLogger.Write(Severity.Debug, $"Updated [{roleCacheUpdateRes.ModifiedCount}]" +
 												$" out of [{roleCacheUpdateRes.MatchedCount}] matching records in [{cacheDbAccess.Role.CollectionNamespace.CollectionName}]" +
 												$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 						}),
@@ -375,18 +375,18 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 							var serverGrpDependantCacheFilter = Builders<CacheModel.ServerGroup>.Filter.Eq(x => x.groups.clientGroup.entityInfo.companyId, (int)inputCompany.shortName.id);
 
 							UpdateResult serverGrpCacheUpdateRes = cacheDbAccess.ServerGroup.UpdateMany(serverGrpDependantCacheFilter, serverGrpDependantCacheUpdate);
-							CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"Updated [{serverGrpCacheUpdateRes.ModifiedCount}]" +
+							CacheLogger.Write(Severity.Debug, $"Updated [{serverGrpCacheUpdateRes.ModifiedCount}]" +
 												$" out of [{serverGrpCacheUpdateRes.MatchedCount}] matching records in [{cacheDbAccess.ServerGroup.CollectionNamespace.CollectionName}]" +
 												$" cache associated with company entity Id : [{inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 						})
 					}.ToArray());
 
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Informational, $"Successfully updated all dependant entities for {cacheName}." +
+					CacheLogger.Write(Severity.Information, $"Successfully updated all dependant entities for {cacheName}." +
 						$" Company Id : [{(int)inputCompany.shortName.id}]; name : [{inputCompany.connectName}]");
 				}
 				else
 				{
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Informational, $"Unable to find {cacheName} information to update dependent entities");
+					CacheLogger.Write(Severity.Information, $"Unable to find {cacheName} information to update dependent entities");
 				}
 			}
 		}
@@ -437,7 +437,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 					// debug log line.
 					if (payload != null)
 					{
-						CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, $"{cacheName} cache will not process any custom payload. No updates will happen.");
+						CacheLogger.Write(Severity.Debug, $"{cacheName} cache will not process any custom payload. No updates will happen.");
 						return;
 					}
 
@@ -450,7 +450,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 																			.Select(x => x.providers)
 																			.ToDictionary(x => x.shortName.id, x => x);
 
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Informational, $"Updating [{companyEntities.Count}] {cacheName} in {cacheName} cache");
+					CacheLogger.Write(Severity.Information, $"Updating [{companyEntities.Count}] {cacheName} in {cacheName} cache");
 					AddEntities(userId, companyEntities, null);
 
 					// Reads the rows again after AddEntities so the stored values can be compared
@@ -468,12 +468,12 @@ namespace GALLANIX.Util.CommcellEntityCache.Company
 				}
 				else
 				{
-					CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Debug, "No matching " + cacheName + "s found in cache for update operation");
+					CacheLogger.Write(Severity.Debug, "No matching " + cacheName + "s found in cache for update operation");
 				}
 			}
 			else
 			{
-				CacheLogger.Write((GALLANIX.WebServer.Services.Severity)SeverityLevel.Informational, "Unable to find " + cacheName + " information in request.");
+				CacheLogger.Write(Severity.Information, "Unable to find " + cacheName + " information in request.");
 			}
 		}
 		

@@ -104,7 +104,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
             {
                 // Errors are logged and swallowed so one failing consumer does not stop the
                 // parallel run of the others.
-                CacheLogger.Write(Severity.sERROR, $"{ex.ToString()}");
+                CacheLogger.Write(Severity.sERROR, ex.ToString());
             }
 
             return false;

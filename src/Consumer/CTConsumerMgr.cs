@@ -55,7 +55,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
                 }
                 catch (Exception ex)
                 {
-                    CacheLogger.Write(Severity.sERROR, $"{ex.ToString()}");
+                    CacheLogger.Write(Severity.sERROR, ex.ToString());
                     return false;
                 }
             }

@@ -76,16 +76,14 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
                 
                 // Falls back to the topic name when the host name is empty, so the consumer name
                 // stays well-formed.
-                string topicClient = $"{((string.IsNullOrEmpty(hostName) ? $"{topicName}" : $"{hostName}"))}";
+                string topicClient = string.IsNullOrEmpty(hostName) ? topicName : hostName;
 
                 // Generate unique consumer name based on client process id to avoid processing msgs multiple times
-                string consumerName = $"Consumer.{topicClient}.{Process.GetCurrentProcess().Id.ToString()}.{topicName.ToString()}";
+                string consumerName = $"Consumer.{topicClient}.{Process.GetCurrentProcess().Id}.{topicName}";
 
-                string innerTopic  = $"{ topicName}";
+                CacheLogger.Write(Severity.sWARN, $"Entity change tracking consumer info. topic: [{topicName}]; consumer: [{consumerName}]; client: [{topicClient}]");
 
-                CacheLogger.Write(Severity.sWARN, $"Entity change tracking consumer info. topic: [{innerTopic}]; consumer: [{consumerName}]; client: [{topicClient}]");
-
-                this.subscriber = new TopicSubscriber(innerTopic, this.connStr, consumerName);
+                this.subscriber = new TopicSubscriber(topicName, this.connStr, consumerName);
                 // The handler is attached after the subscriber is built; messages that arrive
                 // before that are not seen by this class.
                 this.subscriber.OnMessageReceived += CT_OnMessageReceived;
@@ -110,7 +108,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
         /// <param name="message">A string type CT msg from MQ</param>
         internal void CT_OnMessageReceived(String message)
         {
-            CacheLogger.Write(Severity.sDEBUG, $"Received ActiveMQ message. msg: [{message ?? null}]");
+            CacheLogger.Write(Severity.sDEBUG, $"Received ActiveMQ message. msg: [{message}]");
 
             if (!string.IsNullOrEmpty(message))
             {

@@ -142,7 +142,7 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
                     }
                     else
                     {
-                        List<String> collectionNames = db.ListCollectionNames(null, timeoutCts.Token) != null ? db.ListCollectionNames((ListCollectionNamesOptions)null).ToList() : new List<String>();
+                        List<String> collectionNames = db.ListCollectionNames(null, timeoutCts.Token) != null ? db.ListCollectionNames().ToList() : new List<String>();
 
                         if (collectionNames?.Count > 0)
                             return collectionNames.Contains(collName);
@@ -302,7 +302,7 @@ namespace GALLANIX.Util.CommcellEntityCache.DB
         /// </summary>
         protected void InitializeCollections()
         {
-            List<String> collNames = db.ListCollectionNames((ListCollectionNamesOptions)null) != null ? db.ListCollectionNames((ListCollectionNamesOptions)null).ToList() : new List<String>();
+            List<String> collNames = db.ListCollectionNames() != null ? db.ListCollectionNames().ToList() : new List<String>();
             // The names are processed in parallel. Collections are independent of one another, and
             // the snapshot list is only read here, never modified.
             System.Threading.Tasks.Parallel.ForEach(Collection.GetAllCollectionNames(), (collName) =>

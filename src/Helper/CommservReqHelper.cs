@@ -269,7 +269,6 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
         /// </summary>
         internal GetUserPropertiesResponse GetUsersFromCommserver(CacheType cacheType, int _userId, List<int> userIds = null)
         {
-            GetUserPropertiesResponse userPropResp = new GetUserPropertiesResponse();
             if (_userId <= 0)
             {
                 return null;
@@ -322,7 +321,6 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
                 CacheLogger.Write(Severity.ERROR, "Unsupported cache [" + cacheType.ToString() + "] for this subroutine.");
                 return null;
             }
-            GetUserGroupPropertiesResponse userGrpPropResp = new GetUserGroupPropertiesResponse();
             // No processing instruction is set on this request; the caller's id is passed to
             // HandleMessage instead.
             GetUserGroupPropertiesRequest userGrpPropReq = new GetUserGroupPropertiesRequest
@@ -579,7 +577,6 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
                 CacheLogger.Write(Severity.ERROR, "Unsupported cache [" + cacheType.ToString() + "] for this subroutine.");
                 return null;
             }
-            GetServerListResp clientGrpResp = new GetServerListResp();
             GetServerListReq clientGrpPropReq = new GetServerListReq
             {
                 userId = (uint)_userId,
@@ -681,13 +678,10 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
         /// <param name="userEntities"></param>
         internal void PopulateEntityMapForUser(int _userId, EntityType cacheEntityType, out UserEntityMap userEntities)
         {
-            userEntities = new UserEntityMap();
-            bool bCanViewAll = false;
-
             // This single permission check, made against the commcell entity, decides between the
             // two branches below, so a user who passes it never triggers the per-entity permission
             // queries.
-            bCanViewAll = AuthDBRef.UserHasPermissionOnEntity(_userId, EntityType.COMMCELL_ENTITY_TYPE, 31, 0, 2);
+            bool bCanViewAll = AuthDBRef.UserHasPermissionOnEntity(_userId, EntityType.COMMCELL_ENTITY_TYPE, 31, 0, 2);
 
             userEntities = new UserEntityMap
             {
@@ -697,7 +691,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Helper
             };
             if (!bCanViewAll)
             {
-                List<GenericEntity> lstVisibleEntities = new List<GenericEntity>();
+                List<GenericEntity> lstVisibleEntities;
                 // Entities from the client, app type, instance, backup set and subclient families
                 // go through the iDA-specific permission query. All other types use the generic
                 // entity permission list.

@@ -10,7 +10,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Model
         /// <summary>
         /// BsonId maps this property to the Mongo "_id" field, so it must be unique per collection.
         /// </summary>
-        [BsonIdAttribute]
+        [BsonId]
         public int _id { get; set; }
         public int created_at { get; set; }
     }

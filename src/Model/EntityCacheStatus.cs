@@ -8,7 +8,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Model
         /// <summary>
         /// Mongo ObjectId key, unlike the integer ids used by cached entity documents.
         /// </summary>
-        [BsonIdAttribute]
+        [BsonId]
         public ObjectId _id { get; set; }
         public string entityName { get; set; }
         /// <summary>

@@ -309,7 +309,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Plans
                 // planIds is assigned inside the task and read only after Task.WaitAll, so the
                 // read sees the value from the task. Only plans flagged isnumAssocEntitiesSet are
                 // sent for an associated-entity count.
-                planIds = modelObjs.Where(x => x.plans.isnumAssocEntitiesSet == true).
+                planIds = modelObjs.Where(x => x.plans.isnumAssocEntitiesSet).
                     Select(x => x._id).Distinct().ToList();
 
                 return modelObjs;

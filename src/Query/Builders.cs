@@ -443,7 +443,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                         {
                             if (querySegments.Length == 3)
                             {
-                                if (!(string.IsNullOrWhiteSpace((string)querySegments[0]) || string.IsNullOrWhiteSpace((string)querySegments[1]) || string.IsNullOrWhiteSpace((string)querySegments[2])))
+                                if (!(string.IsNullOrWhiteSpace(querySegments[0]) || string.IsNullOrWhiteSpace(querySegments[1]) || string.IsNullOrWhiteSpace(querySegments[2])))
                                 {
                                     var filterOp = querySegments[1].ToLower();
                                     var filterValue = querySegments[2];
@@ -543,7 +543,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Query
                 {
                     if (segments.Length == 3)
                     {
-                        if (!(string.IsNullOrWhiteSpace((string)segments[0]) || string.IsNullOrWhiteSpace((string)segments[1]) || string.IsNullOrWhiteSpace((string)segments[2])))
+                        if (!(string.IsNullOrWhiteSpace(segments[0]) || string.IsNullOrWhiteSpace(segments[1]) || string.IsNullOrWhiteSpace(segments[2])))
                         {
                             var paths = segments[0].Split(",");// We encode comma "," for multivalue 
                             if (paths != null && paths.Length > 0)

@@ -37,7 +37,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Security
                         }
                     }
                 }
-                return (UserCacheMgr)_userMgr;
+                return _userMgr;
             }
         }
         #endregion
@@ -61,7 +61,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Security
         }
         internal override int GetIDFromEntity(UserInfo entity)
         {
-            return (entity.userEntity!.userId);
+            return entity.userEntity!.userId;
         }
 
         internal override UserInfo GetEntityFromModel(Model.User model)
@@ -83,7 +83,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Security
         {
             if (!userEntityMap.canViewAll)
             {
-                var visibleEntitiesIds = userEntityMap.visibleEntities.Where(x =>{ return x._type_ == primaryEntityType; })
+                var visibleEntitiesIds = userEntityMap.visibleEntities.Where(x => x._type_ == primaryEntityType)
                                     .Select(x => x.entityId).ToList();
                 //adding userid to list, so user is not deleted from cache
                 visibleEntitiesIds.Add(userEntityMap.userId);
@@ -93,7 +93,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Security
                                                 );
                 return;
             }
-            baseFilter = baseFilter = Builders<GALLANIX.Util.CommcellEntityCache.Model.User>.Filter.Where(_ => true);
+            baseFilter = Builders<GALLANIX.Util.CommcellEntityCache.Model.User>.Filter.Where(_ => true);
         }
         #endregion
 

@@ -36,7 +36,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Security
                         }
                     }
                 }
-                return (UserGroupCacheMgr)_userGroupMgr;
+                return _userGroupMgr;
             }
         }
         #endregion
@@ -60,7 +60,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Security
         }
         internal override int GetIDFromEntity(GroupInfo entity)
         {
-            return (entity.userGroupEntity!.userGroupId);
+            return entity.userGroupEntity!.userGroupId;
         }
 
         internal override GroupInfo GetEntityFromModel(Model.UserGroup model)
