@@ -15,7 +15,7 @@ using Xunit;
 namespace CommcellEntityCache.Tests
 {
     /// <summary>
-    /// Job 7: change tracking events published on the broker's VirtualTopic.EntityChange topic.
+    /// Change tracking events published on the broker's VirtualTopic.EntityChange topic.
     /// </summary>
     [Collection(nameof(CacheHost))]
     public class ChangeTrackingTests

@@ -13,7 +13,7 @@ using Xunit;
 namespace CommcellEntityCache.Tests
 {
     /// <summary>
-    /// Jobs 3 to 6: global search, counts, grouped counts and entity operations with their
+    /// Global search, counts, grouped counts and entity operations with their
     /// dependant caches.
     /// </summary>
     [Collection(nameof(CacheHost))]

@@ -17,7 +17,7 @@ using Xunit;
 namespace CommcellEntityCache.Tests
 {
     /// <summary>
-    /// Jobs 1, 2 and 8: the start, listing one cache for a user, the caching switch and MongoDB
+    /// The start, listing one cache for a user, the caching switch and MongoDB
     /// health.
     /// </summary>
     [Collection(nameof(CacheHost))]
