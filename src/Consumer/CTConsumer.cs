@@ -253,7 +253,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
 
         /// <summary>
         /// Starts processing CT msgs for the UPDATE operation by invoking cache management operation
-        /// <see cref="CacheMgr.UpdateEntities(int, List{CvEntitiesMsg.GenericEntity}, ApiMsg.EntityChangeTrackingPayLoad)"/> on all target caches
+        /// <see cref="CacheMgr.UpdateEntities(int, List{CvEntitiesMsg.GenericEntity}, ApiMsg.EntityChangeTrackingEventPayLoad)"/> on all target caches
         /// registered in the system
         /// </summary>
         /// <param name="entities">List of entities (Could be servers/vms/users..) to add to the cache</param>
@@ -281,7 +281,7 @@ namespace GALLANIX.Util.CommcellEntityCache.Consumer
 
         /// <summary>
         /// Starts processing CT msgs for the DELETE operation by invoking cache management operation
-        /// <see cref="CacheMgr.DeleteEntities(int, List{CvEntitiesMsg.GenericEntity}, ApiMsg.EntityChangeTrackingPayLoad)"/> on all target caches
+        /// <see cref="CacheMgr.DeleteEntities(int, List{CvEntitiesMsg.GenericEntity}, ApiMsg.EntityChangeTrackingEventPayLoad)"/> on all target caches
         /// registered in the system
         /// </summary>
         /// <param name="entities">List of entities (Could be servers/vms/users..) to add to the cache</param>
